@@ -1,0 +1,88 @@
+// Stand-in for the game (RoR2): the application object, pause state, the run and the local user.
+// RoR2Application's Awake is the game's boot: it loads the content catalogs and makes the local user.
+using System;
+using System.Collections.Generic;
+using RoR2.UI;
+using UnityEngine;
+
+namespace RoR2
+{
+    public class RoR2Application : MonoBehaviour
+    {
+        public static RoR2Application instance { get; private set; }
+        public static bool loadFinished { get; private set; }
+        public static event Action onUpdate;
+
+        private void Awake()
+        {
+            instance = this;
+            DontDestroyOnLoad(gameObject);
+            GameContent.Load();
+            LocalUserManager.AddLocalUser();
+            loadFinished = true;
+        }
+
+        private void Update() => onUpdate?.Invoke();
+    }
+
+    public static class PauseManager
+    {
+        public static bool isPaused;
+    }
+
+    public class Run : MonoBehaviour
+    {
+        public static Run instance { get; private set; }
+        private void OnEnable() => instance = this;
+        private void OnDisable() { if (instance == this) instance = null; }
+    }
+
+    public class LocalUser
+    {
+        public MPEventSystem eventSystem;
+        public CameraRigController cameraRigController;
+        public PlayerCharacterMasterController cachedMasterController;
+        public CharacterMaster cachedMaster => cachedMasterController ? cachedMasterController.master : null;
+        public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
+    }
+
+    public static class LocalUserManager
+    {
+        private static readonly List<LocalUser> users = new List<LocalUser>();
+        public static IReadOnlyList<LocalUser> readOnlyLocalUsersList => users;
+        public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
+
+        internal static void AddLocalUser()
+        {
+            var es = new GameObject("MPEventSystem Player0").AddComponent<MPEventSystem>();
+            DontDestroyOnLoad(es.gameObject);
+            users.Add(new LocalUser { eventSystem = es });
+        }
+
+        private static void DontDestroyOnLoad(UnityEngine.Object o) => UnityEngine.Object.DontDestroyOnLoad(o);
+    }
+}
+
+namespace RoR2.UI
+{
+    public class MPEventSystem : UnityEngine.EventSystems.EventSystem
+    {
+        // Menus that want the cursor (pause screen, pickers, main menu) count themselves here.
+        public int cursorOpenerCount;
+        public bool isCursorVisible => cursorOpenerCount > 0;
+    }
+
+    public class HUD : MonoBehaviour { }
+    public class PauseScreenController : MonoBehaviour { }
+    public class PickupPickerPanel : MonoBehaviour { }
+    public class RemoteOperationDronePickerPanel : MonoBehaviour { }
+}
+
+namespace RoR2.ConVar
+{
+    public class IntConVar
+    {
+        public int value;
+        public IntConVar(int value) { this.value = value; }
+    }
+}

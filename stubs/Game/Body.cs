@@ -1,0 +1,163 @@
+// Stand-in for the game (RoR2, EntityStates) and its MMHOOK hooks (On.*): bodies, masters, aim,
+// equipment and skill states. A body's aim is its InputBankTest; the camera aim ray comes from the
+// camera rig that follows the body.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace RoR2
+{
+    public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster, Lunar, Void }
+    public enum BodyIndex { None = -1 }
+
+    public class TeamFilter : MonoBehaviour
+    {
+        public TeamIndex teamIndex;
+    }
+
+    public class InputBankTest : MonoBehaviour
+    {
+        public Vector3 aimOrigin;
+        public Vector3 aimDirection = Vector3.forward;
+        public Vector3 moveVector;
+
+        public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
+
+        public struct AimRayInfo
+        {
+            public Ray ray;
+            public InputBankTest inputBank;
+            public AimRayInfo(Ray ray, InputBankTest inputBank) { this.ray = ray; this.inputBank = inputBank; }
+        }
+    }
+
+    public class CharacterBody : MonoBehaviour
+    {
+        public BodyIndex bodyIndex = BodyIndex.None;
+        public CharacterMaster master;
+        public InputBankTest inputBank => GetComponent<InputBankTest>();
+        public EquipmentSlot equipmentSlot => GetComponent<EquipmentSlot>();
+
+        public static class CommonAssets
+        {
+            public static GameObject barrierOnCooldownPrefab;
+        }
+    }
+
+    public class CharacterMaster : MonoBehaviour
+    {
+        public GameObject bodyPrefab;
+        private CharacterBody body;
+
+        public CharacterBody GetBody() => body;
+
+        public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
+        {
+            if (body) Destroy(body.gameObject);
+            body = Instantiate(bodyPrefab, position, rotation).GetComponent<CharacterBody>();
+            body.gameObject.SetActive(true);
+            body.master = this;
+            return body;
+        }
+    }
+
+    public class PlayerCharacterMasterController : MonoBehaviour
+    {
+        public CharacterMaster master => GetComponent<CharacterMaster>();
+    }
+
+    public class CameraRigController : MonoBehaviour
+    {
+        private static readonly List<CameraRigController> instances = new List<CameraRigController>();
+        public static IReadOnlyList<CameraRigController> readOnlyInstancesList => instances;
+        public Camera sceneCam;
+        public GameObject target;
+
+        private void OnEnable() => instances.Add(this);
+        private void OnDisable() => instances.Remove(this);
+    }
+
+    public class EquipmentSlot : MonoBehaviour
+    {
+        public CharacterBody characterBody => GetComponent<CharacterBody>();
+        public InputBankTest inputBank => GetComponent<InputBankTest>();
+        public Ray GetAimRay() => inputBank.GetAimRay();
+
+        public InputBankTest.AimRayInfo GetCameraAimRay() =>
+            On.RoR2.EquipmentSlot.getCameraAimRay.Build(s => s.CameraAimRay())(this);
+
+        private InputBankTest.AimRayInfo CameraAimRay() => new InputBankTest.AimRayInfo(EntityStates.BaseState.CameraRay(characterBody, GetAimRay()), inputBank);
+    }
+}
+
+namespace EntityStates
+{
+    using RoR2;
+
+    public class EntityState
+    {
+        public GameObject gameObject;
+        public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
+        public InputBankTest inputBank => gameObject ? gameObject.GetComponent<InputBankTest>() : null;
+        public Transform transform => gameObject.transform;
+    }
+
+    public class BaseState : EntityState
+    {
+        public Ray GetAimRay() => On.EntityStates.BaseState.getAimRay.Build(s => s.AimRay())(this);
+
+        public InputBankTest.AimRayInfo GetCameraAimRay() =>
+            On.EntityStates.BaseState.getCameraAimRay.Build(s => new InputBankTest.AimRayInfo(CameraRay(s.characterBody, s.GetAimRay()), s.inputBank))(this);
+
+        public InputBankTest.AimRayInfo GetCameraAimRay(string muzzleName) =>
+            On.EntityStates.BaseState.getCameraAimRay_string.Build((s, m) => new InputBankTest.AimRayInfo(CameraRay(s.characterBody, s.GetAimRay()), s.inputBank))(this, muzzleName);
+
+        private Ray AimRay() => inputBank ? inputBank.GetAimRay() : new Ray(transform.position, transform.forward);
+
+        // The ray through the middle of the view of the camera that follows the body; the aim ray
+        // when no camera follows it.
+        internal static Ray CameraRay(CharacterBody body, Ray aim)
+        {
+            foreach (CameraRigController rig in CameraRigController.readOnlyInstancesList)
+                if (body && rig.target == body.gameObject && rig.sceneCam)
+                    return new Ray(rig.sceneCam.transform.position, rig.sceneCam.transform.forward);
+            return aim;
+        }
+    }
+}
+
+namespace On.EntityStates
+{
+    using global::RoR2;
+    using UnityEngine;
+
+    public static class BaseState
+    {
+        public delegate Ray orig_GetAimRay(global::EntityStates.BaseState self);
+        public delegate Ray hook_GetAimRay(orig_GetAimRay orig, global::EntityStates.BaseState self);
+        public delegate InputBankTest.AimRayInfo orig_GetCameraAimRay(global::EntityStates.BaseState self);
+        public delegate InputBankTest.AimRayInfo hook_GetCameraAimRay(orig_GetCameraAimRay orig, global::EntityStates.BaseState self);
+        public delegate InputBankTest.AimRayInfo orig_GetCameraAimRay_string(global::EntityStates.BaseState self, string muzzleName);
+        public delegate InputBankTest.AimRayInfo hook_GetCameraAimRay_string(orig_GetCameraAimRay_string orig, global::EntityStates.BaseState self, string muzzleName);
+
+        internal static readonly HookChain<orig_GetAimRay, hook_GetAimRay> getAimRay = new((o, h) => s => h(o, s));
+        internal static readonly HookChain<orig_GetCameraAimRay, hook_GetCameraAimRay> getCameraAimRay = new((o, h) => s => h(o, s));
+        internal static readonly HookChain<orig_GetCameraAimRay_string, hook_GetCameraAimRay_string> getCameraAimRay_string = new((o, h) => (s, m) => h(o, s, m));
+
+        public static event hook_GetAimRay GetAimRay { add => getAimRay.Add(value); remove => getAimRay.Remove(value); }
+        public static event hook_GetCameraAimRay GetCameraAimRay { add => getCameraAimRay.Add(value); remove => getCameraAimRay.Remove(value); }
+        public static event hook_GetCameraAimRay_string GetCameraAimRay_string { add => getCameraAimRay_string.Add(value); remove => getCameraAimRay_string.Remove(value); }
+    }
+}
+
+namespace On.RoR2
+{
+    using global::RoR2;
+
+    public static class EquipmentSlot
+    {
+        public delegate InputBankTest.AimRayInfo orig_GetCameraAimRay(global::RoR2.EquipmentSlot self);
+        public delegate InputBankTest.AimRayInfo hook_GetCameraAimRay(orig_GetCameraAimRay orig, global::RoR2.EquipmentSlot self);
+        internal static readonly HookChain<orig_GetCameraAimRay, hook_GetCameraAimRay> getCameraAimRay = new((o, h) => s => h(o, s));
+        public static event hook_GetCameraAimRay GetCameraAimRay { add => getCameraAimRay.Add(value); remove => getCameraAimRay.Remove(value); }
+    }
+}

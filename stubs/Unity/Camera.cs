@@ -1,0 +1,14 @@
+// Stand-in for the Unity engine (UnityEngine): cameras. No rendering; a camera is its transform,
+// its field of view and its culling mask.
+namespace UnityEngine
+{
+    public class Camera : Behaviour
+    {
+        public static Camera main => Object.FindObjectsOfType<Camera>() is var all && all.Length > 0
+            ? System.Array.Find(all, c => c.CompareTag("MainCamera")) : null;
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.01f;
+        public int cullingMask { get; set; } = -1;
+        public float depth { get; set; }
+    }
+}
