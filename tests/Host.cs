@@ -6,6 +6,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using RoR2;
 using UnityEngine;
+using UnityEngine.XR;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -46,5 +47,25 @@ namespace VRMod.Tests
         }
 
         internal static bool Logged(string part) => Log.Exists(l => l.Contains(part));
+
+        // The controllers: a stick controller in each hand unless named otherwise, all released.
+        internal static InputDevice Left, Right;
+
+        internal static void Controllers(string rightName = "Oculus Touch Controller - Right", string leftName = "Oculus Touch Controller - Left")
+        {
+            Left = InputDevices.Connect(XRNode.LeftHand, leftName);
+            Right = InputDevices.Connect(XRNode.RightHand, rightName);
+            Engine.Step();
+        }
+
+        internal static void Set(InputDevice device, InputFeatureUsage<bool> usage, bool down, int frames = 1)
+        {
+            device.SetFeatureValue(usage, down);
+            Engine.Run(frames);
+        }
+
+        // The game's view of the VR controller: the local player's action.
+        internal static bool Button(int action) => LocalUserManager.GetFirstLocalUser().inputPlayer.GetButton(action);
+        internal static float Axis(int action) => LocalUserManager.GetFirstLocalUser().inputPlayer.GetAxis(action);
     }
 }

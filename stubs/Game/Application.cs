@@ -34,12 +34,27 @@ namespace RoR2
     {
         public static Run instance { get; private set; }
         private void OnEnable() => instance = this;
+
+        /// <summary>Makes the local player's master and spawns its body, as the run does for each player.</summary>
+        public CharacterBody SpawnLocalPlayer(string bodyName, Vector3 position)
+        {
+            LocalUser user = LocalUserManager.GetFirstLocalUser();
+            var masterObject = new GameObject("PlayerMaster");
+            masterObject.transform.SetParent(transform);
+            CharacterMaster master = masterObject.AddComponent<CharacterMaster>();
+            master.bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
+            masterObject.AddComponent<NetworkUser>().localUser = user;
+            user.cachedMasterController = masterObject.AddComponent<PlayerCharacterMasterController>();
+            user.cachedMasterController.networkUser = masterObject.GetComponent<NetworkUser>();
+            return master.SpawnBody(position, Quaternion.identity);
+        }
         private void OnDisable() { if (instance == this) instance = null; }
     }
 
     public class LocalUser
     {
         public MPEventSystem eventSystem;
+        public Rewired.Player inputPlayer = new Rewired.Player();
         public CameraRigController cameraRigController;
         public PlayerCharacterMasterController cachedMasterController;
         public CharacterMaster cachedMaster => cachedMasterController ? cachedMasterController.master : null;

@@ -33,6 +33,7 @@ namespace RoR2
     public class CharacterBody : MonoBehaviour
     {
         public BodyIndex bodyIndex = BodyIndex.None;
+        public bool isFlier;
         public CharacterMaster master;
         public InputBankTest inputBank => GetComponent<InputBankTest>();
         public EquipmentSlot equipmentSlot => GetComponent<EquipmentSlot>();
@@ -60,9 +61,82 @@ namespace RoR2
         }
     }
 
+    // The player's master: each frame its Update turns the player's input into the body's inputs.
     public class PlayerCharacterMasterController : MonoBehaviour
     {
+        public NetworkUser networkUser;
         public CharacterMaster master => GetComponent<CharacterMaster>();
+        public bool hasEffectiveAuthority => networkUser && networkUser.localUser != null;
+        public InputBankTest bodyInputs => master && master.GetBody() ? master.GetBody().inputBank : null;
+        public bool bodyIsFlier => master && master.GetBody() && master.GetBody().isFlier;
+
+        private void Update() => On.RoR2.PlayerCharacterMasterController.update.Build(s => s.ReadInput())(this);
+
+        // The move axes, turned from the view's yaw into the world.
+        private void ReadInput()
+        {
+            InputBankTest input = bodyInputs;
+            if (!input || !hasEffectiveAuthority) return;
+            Rewired.Player player = networkUser.localUser.inputPlayer;
+            Vector3 move = new Vector3(player.GetAxis(0), 0f, player.GetAxis(1));
+            CameraRigController rig = networkUser.localUser.cameraRigController;
+            if (rig && rig.sceneCam) move = Quaternion.Euler(0f, rig.sceneCam.transform.eulerAngles.y, 0f) * move;
+            input.moveVector = move;
+        }
+    }
+
+    public class NetworkUser : MonoBehaviour
+    {
+        public LocalUser localUser;
+    }
+
+    public class PurchaseInteraction : MonoBehaviour { }
+
+    // Finds what the body can interact with: the nearest interactable within reach.
+    public class InteractionDriver : MonoBehaviour
+    {
+        public float maxDistance = 3f;
+
+        public GameObject FindBestInteractableObject()
+        {
+            GameObject best = null;
+            float bestDistance = maxDistance;
+            foreach (PurchaseInteraction p in FindObjectsOfType<PurchaseInteraction>())
+            {
+                float d = Vector3.Distance(p.transform.position, transform.position);
+                if (d <= bestDistance) { best = p.gameObject; bestDistance = d; }
+            }
+            return best;
+        }
+    }
+
+    public enum SurvivorIndex { None = -1 }
+
+    public class SurvivorDef
+    {
+        public GameObject bodyPrefab;
+        public SurvivorIndex survivorIndex;
+    }
+
+    public static class SurvivorCatalog
+    {
+        internal static readonly List<SurvivorDef> defs = new List<SurvivorDef>();
+
+        public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex bodyIndex)
+        {
+            foreach (SurvivorDef def in defs)
+                if (def.bodyPrefab.GetComponent<CharacterBody>().bodyIndex == bodyIndex) return def.survivorIndex;
+            return SurvivorIndex.None;
+        }
+    }
+
+    public static class BodyCatalog
+    {
+        internal static readonly List<GameObject> prefabs = new List<GameObject>();
+
+        public static GameObject FindBodyPrefab(string bodyName) => prefabs.Find(p => p.name == bodyName);
+        public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)prefabs.FindIndex(p => p.name == bodyName);
+        public static GameObject GetBodyPrefab(BodyIndex bodyIndex) => (int)bodyIndex >= 0 && (int)bodyIndex < prefabs.Count ? prefabs[(int)bodyIndex] : null;
     }
 
     public class CameraRigController : MonoBehaviour
@@ -152,6 +226,14 @@ namespace On.EntityStates
 namespace On.RoR2
 {
     using global::RoR2;
+
+    public static class PlayerCharacterMasterController
+    {
+        public delegate void orig_Update(global::RoR2.PlayerCharacterMasterController self);
+        public delegate void hook_Update(orig_Update orig, global::RoR2.PlayerCharacterMasterController self);
+        internal static readonly HookChain<orig_Update, hook_Update> update = new((o, h) => s => h(o, s));
+        public static event hook_Update Update { add => update.Add(value); remove => update.Remove(value); }
+    }
 
     public static class EquipmentSlot
     {

@@ -56,6 +56,25 @@ namespace RoR2
             EffectCatalog.Add(Prefab("OmniImpactVFX", VFXAttributes.VFXPriority.Medium));
             NetworkSoundEventCatalog.Add("Play_item_proc_crit_cooldown");
             NetworkSoundEventCatalog.Add("Play_UI_item_land");
+            Body("CommandoBody", survivor: true, flier: false);
+            Body("Drone1Body", survivor: false, flier: true);
+        }
+
+        // A body prefab: the body, its aim and inputs, its equipment slot and interaction driver.
+        internal static GameObject Body(string name, bool survivor, bool flier)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            CharacterBody body = go.AddComponent<CharacterBody>();
+            body.bodyIndex = (BodyIndex)BodyCatalog.prefabs.Count;
+            body.isFlier = flier;
+            go.AddComponent<InputBankTest>();
+            go.AddComponent<EquipmentSlot>();
+            go.AddComponent<InteractionDriver>();
+            BodyCatalog.prefabs.Add(go);
+            if (survivor) SurvivorCatalog.defs.Add(new SurvivorDef { bodyPrefab = go, survivorIndex = (SurvivorIndex)SurvivorCatalog.defs.Count });
+            return go;
         }
 
         internal static GameObject Prefab(string name, VFXAttributes.VFXPriority priority)
