@@ -95,8 +95,14 @@ namespace VRMod
             DateTime written = WriteTime();
             if (written == lastWrite) return;
             lastWrite = written;
+            // The plug-in's own saves change the file too; only a changed value is worth a line.
+            int changed = 0;
+            EventHandler<SettingChangedEventArgs> count = (_, _) => changed++;
+            File.SettingChanged += count;
             File.Reload();
-            StaticLogger.LogInfo("[VR config] " + Path.GetFileName(File.ConfigFilePath) + " changed - settings reloaded.");
+            File.SettingChanged -= count;
+            if (changed > 0)
+                StaticLogger.LogInfo("[VR config] " + Path.GetFileName(File.ConfigFilePath) + " edited - " + changed + " setting(s) reloaded.");
         }
 
         private static DateTime WriteTime() => System.IO.File.Exists(File.ConfigFilePath) ? System.IO.File.GetLastWriteTimeUtc(File.ConfigFilePath) : DateTime.MinValue;

@@ -28,7 +28,7 @@ namespace VRMod.Tests
             File.WriteAllText(Host.ConfigPath, File.ReadAllText(Host.ConfigPath).Replace("VR performance mode = false", "VR performance mode = true"));
             Engine.Run(200, 1f / 60f);
             Assert.True(ModConfig.ReduceEffectsUnderLoad.Value);
-            Assert.True(Host.Logged("settings reloaded"));
+            Assert.True(Host.Logged("1 setting(s) reloaded"));
             ModConfig.ReduceEffectsUnderLoad.Value = false;
         }
     }
