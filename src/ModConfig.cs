@@ -71,11 +71,12 @@ namespace VRMod
             if (BakedHandDefaults.Values.TryGetValue(key, out string baked)
                 && float.TryParse(baked, NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed))
                 defaultValue = parsed;
+            var definition = new ConfigDefinition("Runtime hands", key);
+            dirty |= !File.ContainsKey(definition);
             bool save = File.SaveOnConfigSet;
             File.SaveOnConfigSet = false;
-            ConfigEntry<float> entry = File.Bind("Runtime hands", key, defaultValue, description);
+            ConfigEntry<float> entry = File.Bind(definition, defaultValue, new ConfigDescription(description));
             File.SaveOnConfigSet = save;
-            dirty = true;
             return entry;
         }
 
@@ -83,6 +84,8 @@ namespace VRMod
         {
             if (!dirty) return;
             dirty = false;
+            // An edit of the file not yet taken up is read first, so the save keeps it.
+            if (WriteTime() != lastWrite) File.Reload();
             File.Save();
             lastWrite = WriteTime();
         }

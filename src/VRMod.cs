@@ -24,6 +24,11 @@ namespace VRMod
             ModConfig.Init(Config);
             BindingActions.BindConfig(Config);
 
+            MotionControls.Init();
+            CameraFixes.Init();
+            MenuPickerTracker.Init();
+            MappingMode.Init();
+            ShieldDashDirection.Init();
             CameraAimRayFix.Init();
             DamageNumberBudget.Init();
             DroneFlight.Init();

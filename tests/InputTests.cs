@@ -261,10 +261,7 @@ namespace VRMod.Tests
             Controllers();
             var run = new GameObject("Run").AddComponent<Run>();
             CharacterBody drone = run.SpawnLocalPlayer("Drone1Body", Vector3.zero);
-            var cam = new GameObject("SceneCam").AddComponent<Camera>();
-            cam.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
-            var rig = new GameObject("Rig").AddComponent<CameraRigController>();
-            rig.sceneCam = cam;
+            LocalUserManager.GetFirstLocalUser().cameraRigController.sceneCam.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
             Left.SetFeatureValue(CommonUsages.primary2DAxis, new Vector2(0f, 1f));
             Right.SetFeatureValue(CommonUsages.grip, 1f);
             Set(Right, CommonUsages.gripButton, true, 2);
@@ -280,8 +277,6 @@ namespace VRMod.Tests
             Set(Right, CommonUsages.gripButton, false);
             Left.SetFeatureValue(CommonUsages.primary2DAxis, Vector2.zero);
             Object.Destroy(run.gameObject);
-            Object.Destroy(rig.gameObject);
-            Object.Destroy(cam.gameObject);
             Engine.Step();
         }
     }

@@ -125,6 +125,7 @@ namespace BepInEx.Configuration
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public event EventHandler ConfigReloaded;
         public IEnumerable<ConfigDefinition> Keys => entries.Keys;
+        public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));

@@ -12,6 +12,8 @@ namespace RoR2
         public static RoR2Application instance { get; private set; }
         public static bool loadFinished { get; private set; }
         public static event Action onUpdate;
+        public static event Action onLateUpdate;
+        public Canvas mainCanvas;
 
         private void Awake()
         {
@@ -23,6 +25,7 @@ namespace RoR2
         }
 
         private void Update() => onUpdate?.Invoke();
+        private void LateUpdate() => onLateUpdate?.Invoke();
     }
 
     public static class PauseManager
@@ -46,6 +49,7 @@ namespace RoR2
             masterObject.AddComponent<NetworkUser>().localUser = user;
             user.cachedMasterController = masterObject.AddComponent<PlayerCharacterMasterController>();
             user.cachedMasterController.networkUser = masterObject.GetComponent<NetworkUser>();
+            if (!user.cameraRigController) user.cameraRigController = new GameObject("Main Camera Rig").AddComponent<CameraRigController>();
             return master.SpawnBody(position, Quaternion.identity);
         }
         private void OnDisable() { if (instance == this) instance = null; }
@@ -89,8 +93,15 @@ namespace RoR2.UI
 
     public class HUD : MonoBehaviour { }
     public class PauseScreenController : MonoBehaviour { }
-    public class PickupPickerPanel : MonoBehaviour { }
-    public class RemoteOperationDronePickerPanel : MonoBehaviour { }
+    public class PickupPickerPanel : MonoBehaviour
+    {
+        private void Awake() => On.RoR2.UI.PickupPickerPanel.awake.Build(s => { })(this);
+    }
+
+    public class RemoteOperationDronePickerPanel : MonoBehaviour
+    {
+        private void Awake() => On.RoR2.UI.RemoteOperationDronePickerPanel.awake.Build(s => { })(this);
+    }
 }
 
 namespace RoR2.ConVar

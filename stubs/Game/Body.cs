@@ -16,6 +16,14 @@ namespace RoR2
 
     public class InputBankTest : MonoBehaviour
     {
+        public class ButtonState
+        {
+            public bool down;
+            public void PushState(bool newState) => down = newState;
+        }
+
+        public readonly ButtonState skill1 = new ButtonState(), skill2 = new ButtonState(), skill3 = new ButtonState(),
+            skill4 = new ButtonState(), jump = new ButtonState();
         public Vector3 aimOrigin;
         public Vector3 aimDirection = Vector3.forward;
         public Vector3 moveVector;
@@ -37,6 +45,10 @@ namespace RoR2
         public CharacterMaster master;
         public InputBankTest inputBank => GetComponent<InputBankTest>();
         public EquipmentSlot equipmentSlot => GetComponent<EquipmentSlot>();
+        public ModelLocator modelLocator => GetComponent<ModelLocator>();
+        public HealthComponent healthComponent => GetComponent<HealthComponent>();
+        public bool hasEffectiveAuthority => master && master.playerCharacterMasterController
+            ? master.playerCharacterMasterController.hasEffectiveAuthority : UnityEngine.Networking.NetworkServer.active;
 
         public static class CommonAssets
         {
@@ -44,19 +56,51 @@ namespace RoR2
         }
     }
 
+    public class ModelLocator : MonoBehaviour
+    {
+        public Transform modelTransform;
+    }
+
+    public class HealthComponent : MonoBehaviour
+    {
+        public bool godMode;
+    }
+
     public class CharacterMaster : MonoBehaviour
     {
+        private static readonly List<CharacterMaster> instances = new List<CharacterMaster>();
+        public static IReadOnlyList<CharacterMaster> readOnlyInstancesList => instances;
         public GameObject bodyPrefab;
         private CharacterBody body;
 
         public CharacterBody GetBody() => body;
+        public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
+
+        private void OnEnable() => instances.Add(this);
+        private void OnDisable() => instances.Remove(this);
+
+        // Replaces the body with one of another kind where it stands.
+        public void TransformBody(string bodyName)
+        {
+            GameObject prefab = BodyCatalog.FindBodyPrefab(bodyName);
+            if (!prefab) return;
+            Vector3 position = body ? body.transform.position : transform.position;
+            Quaternion rotation = body ? body.transform.rotation : Quaternion.identity;
+            bodyPrefab = prefab;
+            SpawnBody(position, rotation);
+        }
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
             if (body) Destroy(body.gameObject);
             body = Instantiate(bodyPrefab, position, rotation).GetComponent<CharacterBody>();
             body.gameObject.SetActive(true);
+            body.GetComponent<EntityStateMachine>()?.SetState(new EntityStates.SpawnState());
+            ModelSkinController skins = body.modelLocator ? body.modelLocator.modelTransform.GetComponent<ModelSkinController>() : null;
+            if (skins) skins.StartCoroutine(skins.ApplySkinAsync(0, SkinLoadPriority.Normal));
             body.master = this;
+            foreach (LocalUser user in LocalUserManager.readOnlyLocalUsersList)
+                if (user.cachedMaster == this && user.cameraRigController) user.cameraRigController.target = body.gameObject;
             return body;
         }
     }
@@ -87,7 +131,12 @@ namespace RoR2
 
     public class NetworkUser : MonoBehaviour
     {
+        private static readonly List<NetworkUser> instances = new List<NetworkUser>();
+        public static IReadOnlyList<NetworkUser> readOnlyInstancesList => instances;
         public LocalUser localUser;
+
+        private void OnEnable() => instances.Add(this);
+        private void OnDisable() => instances.Remove(this);
     }
 
     public class PurchaseInteraction : MonoBehaviour { }
@@ -144,7 +193,22 @@ namespace RoR2
         private static readonly List<CameraRigController> instances = new List<CameraRigController>();
         public static IReadOnlyList<CameraRigController> readOnlyInstancesList => instances;
         public Camera sceneCam;
+        public Camera uiCam;
         public GameObject target;
+
+        // The rig's cameras: the scene camera, and the UI camera under it.
+        private void Awake()
+        {
+            var scene = new GameObject("Scene Camera") { tag = "MainCamera" };
+            scene.transform.SetParent(transform, false);
+            sceneCam = scene.AddComponent<Camera>();
+            sceneCam.cullingMask = ~(1 << 5);
+            var ui = new GameObject("UI Camera");
+            ui.transform.SetParent(scene.transform, false);
+            uiCam = ui.AddComponent<Camera>();
+            uiCam.cullingMask = 1 << 5;
+            uiCam.depth = 1f;
+        }
 
         private void OnEnable() => instances.Add(this);
         private void OnDisable() => instances.Remove(this);
@@ -170,6 +234,11 @@ namespace EntityStates
     public class EntityState
     {
         public GameObject gameObject;
+        public EntityStateMachine outer;
+        public float age;
+        public bool isAuthority => characterBody && characterBody.hasEffectiveAuthority;
+        public virtual void OnEnter() { }
+        public virtual void Update() { age += Time.deltaTime; }
         public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
         public InputBankTest inputBank => gameObject ? gameObject.GetComponent<InputBankTest>() : null;
         public Transform transform => gameObject.transform;

@@ -58,6 +58,36 @@ namespace RoR2
             NetworkSoundEventCatalog.Add("Play_UI_item_land");
             Body("CommandoBody", survivor: true, flier: false);
             Body("Drone1Body", survivor: false, flier: true);
+            Body("Enforcer2Body", survivor: true, flier: false);
+            Body("PolymorphLemurianBody", survivor: false, flier: false);
+            GameObject acolyte = Body("AcolyteBody", survivor: true, flier: false);
+            AcolyteBodySwapController swap = acolyte.AddComponent<AcolyteBodySwapController>();
+            Transform model = acolyte.GetComponent<ModelLocator>().modelTransform;
+            swap.acolyteModel = model.Find("Form").gameObject;
+            swap.acolyteModel.name = "AcolyteForm";
+            swap.reaperModel = Arms(model, "ReaperForm");
+            swap.reaperModel.SetActive(false);
+        }
+
+        // A model form: two arms, each with its hand, drawn by a renderer under the hand.
+        private static GameObject Arms(Transform model, string name)
+        {
+            var form = new GameObject(name);
+            form.transform.SetParent(model, false);
+            foreach (string side in new[] { "L", "R" })
+            {
+                var arm = new GameObject("LowerArm" + side);
+                arm.transform.SetParent(form.transform, false);
+                arm.transform.localPosition = new Vector3(side == "L" ? -0.3f : 0.3f, 1.2f, 0f);
+                var hand = new GameObject("Hand" + side);
+                hand.transform.SetParent(arm.transform, false);
+                hand.transform.localPosition = new Vector3(0f, -0.25f, 0f);
+                var mesh = new GameObject("HandMesh" + side);
+                mesh.transform.SetParent(hand.transform, false);
+                mesh.transform.localPosition = new Vector3(0f, -0.05f, 0f);
+                mesh.AddComponent<SkinnedMeshRenderer>();
+            }
+            return form;
         }
 
         // A body prefab: the body, its aim and inputs, its equipment slot and interaction driver.
@@ -72,6 +102,15 @@ namespace RoR2
             go.AddComponent<InputBankTest>();
             go.AddComponent<EquipmentSlot>();
             go.AddComponent<InteractionDriver>();
+            go.AddComponent<HealthComponent>();
+            go.AddComponent<EntityStateMachine>().customName = "Body";
+            var model = new GameObject("mdl" + name.Replace("Body", ""));
+            model.transform.SetParent(go.transform, false);
+            go.AddComponent<ModelLocator>().modelTransform = model.transform;
+            Arms(model.transform, "Form");
+            model.AddComponent<AimAnimator>();
+            var skin = new SkinDef { name = "skin" + name + "Default", material = new Material { name = "mat" + name } };
+            model.AddComponent<ModelSkinController>().skins = new[] { skin };
             BodyCatalog.prefabs.Add(go);
             if (survivor) SurvivorCatalog.defs.Add(new SurvivorDef { bodyPrefab = go, survivorIndex = (SurvivorIndex)SurvivorCatalog.defs.Count });
             return go;

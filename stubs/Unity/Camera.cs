@@ -10,5 +10,18 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.01f;
         public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
+        public RenderingPath actualRenderingPath => RenderingPath.Forward;
+
+        public void CopyFrom(Camera other)
+        {
+            fieldOfView = other.fieldOfView;
+            nearClipPlane = other.nearClipPlane;
+            cullingMask = other.cullingMask;
+            depth = other.depth;
+            clearFlags = other.clearFlags;
+            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using RoR2;
 using UnityEngine;
 
 namespace VRMod.Inputs.Bindings
@@ -23,6 +24,13 @@ namespace VRMod.Inputs.Bindings
 
         internal static bool IsActive(BindAction action) => active[(int)action];
         internal static bool JustActivated(BindAction action) => active[(int)action] && !wasActive[(int)action];
+
+        private static bool showingKeyItem;
+
+        /// <summary>The key-item chords, for the wrist panel.</summary>
+        internal static string KeyItemHint() =>
+            BindingActions.ChordOf(BindAction.UseKeyItem).Label() + ": use   "
+            + BindingActions.ChordOf(BindAction.NextElement).Label() + " / " + BindingActions.ChordOf(BindAction.PrevElement).Label() + ": element";
 
         // The dominant-hand option swaps the triggers and the grips.
         private static PhysicalInput Hand(PhysicalInput input)
@@ -81,6 +89,28 @@ namespace VRMod.Inputs.Bindings
                 else
                     active[a] = PhysicalState.Down(button) && !ownedByCombo[b] && !(isModifier[b] && modifierUsed[b]) && Timed(d.Current.Mode, button, now);
             }
+            KeyItemPanel();
+        }
+
+        // The wrist panel: shown while the key-item chords' modifier is held with a key item, and a
+        // flash when one of them fires.
+        private static void KeyItemPanel()
+        {
+            CharacterBody body = MotionControls.currentBody;
+            KeyItemSlot slot = body ? body.GetComponent<KeyItemSlot>() : null;
+            if (!slot || slot.keyItem == KeyItemIndex.None)
+            {
+                if (showingKeyItem) KeyItemIndicator.Show(false, slot);
+                showingKeyItem = false;
+                return;
+            }
+            Chord use = BindingActions.ChordOf(BindAction.UseKeyItem);
+            bool holding = use.HasModifier && PhysicalState.Down(Hand(use.Modifier));
+            if (holding || showingKeyItem) KeyItemIndicator.Show(holding, slot);
+            showingKeyItem = holding;
+            if (JustActivated(BindAction.UseKeyItem)) KeyItemIndicator.Flash(slot, "Used");
+            if (JustActivated(BindAction.NextElement)) KeyItemIndicator.Flash(slot, "Element  ►");
+            if (JustActivated(BindAction.PrevElement)) KeyItemIndicator.Flash(slot, "◄  Element");
         }
 
         // Press: held. Hold: held past the tap time.
