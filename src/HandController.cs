@@ -19,7 +19,7 @@ namespace VRMod
         internal GameObject mirror;
         internal GameObject muzzle;
         internal SmallHud smallHud;
-        private GameObject pointer;
+        private GameObject pointer, cylinder;
         private string aimName;
         private BepInEx.Configuration.ConfigEntry<float> aimX, aimY, aimZ;
         private Quaternion aimBase = Quaternion.identity;
@@ -58,12 +58,10 @@ namespace VRMod
             sphere.transform.SetParent(c.pointer.transform, false);
             sphere.transform.localScale = Vector3.one * 0.02f;
             sphere.AddComponent<MeshRenderer>();
-            var cylinder = new GameObject("Cylinder");
-            cylinder.transform.SetParent(c.pointer.transform, false);
-            cylinder.transform.localScale = new Vector3(0.005f, 0.05f, 0.005f);
-            cylinder.transform.localPosition = new Vector3(0f, 0f, 0.05f);
-            cylinder.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
-            cylinder.AddComponent<MeshRenderer>();
+            c.cylinder = new GameObject("Cylinder");
+            c.cylinder.transform.SetParent(c.pointer.transform, false);
+            c.cylinder.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
+            c.cylinder.AddComponent<MeshRenderer>();
             StaticLogger.LogInfo("[VR hands] " + (c.Left ? "Left" : "Right") + " controller found: " + InputDevices.GetDeviceAtXRNode(node).name + ".");
             return c;
         }
@@ -107,8 +105,14 @@ namespace VRMod
                 if (aimName != name) BindAim(name);
                 muzzle.transform.localRotation = aimBase * Quaternion.Euler(aimX.Value, aimY.Value, aimZ.Value);
             }
-            bool showPointer = !hand && !mirror;
+            // The pointer with no hand; its ray reaches the laser's hit while the laser is on this hand.
+            bool laser = GazeSelect.LaserActive && GazeSelect.LaserLeft == Left && (!hand || hand.useRay);
+            bool showPointer = (!hand && !mirror) || laser;
             if (pointer.activeSelf != showPointer) pointer.SetActive(showPointer);
+            float length = laser ? GazeSelect.LaserHitDistance : 0.1f;
+            pointer.transform.SetPositionAndRotation(uiRay.origin, Quaternion.LookRotation(uiRay.direction));
+            cylinder.transform.localScale = new Vector3(0.005f, length / 2f, 0.005f);
+            cylinder.transform.localPosition = new Vector3(0f, 0f, length / 2f);
         }
 
         // The form the body does not show (the Acolyte's other form).

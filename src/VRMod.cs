@@ -29,6 +29,11 @@ namespace VRMod
             MenuPickerTracker.Init();
             MappingMode.Init();
             ShieldDashDirection.Init();
+            UIFixes.Init();
+            GazeSelect.Init();
+            ModeMenuFixes.Init();
+            VRKeyboard.Init();
+            LaserDrag.Init();
             CameraAimRayFix.Init();
             DamageNumberBudget.Init();
             DroneFlight.Init();

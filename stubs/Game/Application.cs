@@ -82,28 +82,6 @@ namespace RoR2
     }
 }
 
-namespace RoR2.UI
-{
-    public class MPEventSystem : UnityEngine.EventSystems.EventSystem
-    {
-        // Menus that want the cursor (pause screen, pickers, main menu) count themselves here.
-        public int cursorOpenerCount;
-        public bool isCursorVisible => cursorOpenerCount > 0;
-    }
-
-    public class HUD : MonoBehaviour { }
-    public class PauseScreenController : MonoBehaviour { }
-    public class PickupPickerPanel : MonoBehaviour
-    {
-        private void Awake() => On.RoR2.UI.PickupPickerPanel.awake.Build(s => { })(this);
-    }
-
-    public class RemoteOperationDronePickerPanel : MonoBehaviour
-    {
-        private void Awake() => On.RoR2.UI.RemoteOperationDronePickerPanel.awake.Build(s => { })(this);
-    }
-}
-
 namespace RoR2.ConVar
 {
     public class IntConVar

@@ -89,12 +89,14 @@ namespace RoR2
     {
         public int intVal;
         public static readonly LayerIndex noDraw = new LayerIndex { intVal = 6 };
+        public static readonly LayerIndex ui = new LayerIndex { intVal = 5 };
     }
 
     public static class Language
     {
         internal static readonly Dictionary<string, string> strings = new Dictionary<string, string>();
         public static string GetString(string token) => token != null && strings.TryGetValue(token, out string s) ? s : token;
+        public static bool IsTokenInvalid(string token) => string.IsNullOrEmpty(token) || !strings.ContainsKey(token);
     }
 
     public enum KeyItemIndex { None = -1 }
@@ -137,10 +139,6 @@ namespace RoR2
         public static CursedBookSpellDef GetCursedBookSpellDef(CursedBookSpellIndex index) => (int)index >= 0 && (int)index < defs.Count ? defs[(int)index] : null;
     }
 
-    public class DroneScrapperPickerPanel : MonoBehaviour
-    {
-        private void Awake() => On.RoR2.DroneScrapperPickerPanel.awake.Build(s => { })(this);
-    }
 }
 
 namespace RoR2.Items
@@ -217,7 +215,7 @@ namespace EntityStates.Enforcer
 
 namespace On.RoR2
 {
-    public static class DroneScrapperPickerPanel
+    public static partial class DroneScrapperPickerPanel
     {
         public delegate void orig_Awake(global::RoR2.DroneScrapperPickerPanel self);
         public delegate void hook_Awake(orig_Awake orig, global::RoR2.DroneScrapperPickerPanel self);
@@ -228,7 +226,7 @@ namespace On.RoR2
 
 namespace On.RoR2.UI
 {
-    public static class PickupPickerPanel
+    public static partial class PickupPickerPanel
     {
         public delegate void orig_Awake(global::RoR2.UI.PickupPickerPanel self);
         public delegate void hook_Awake(orig_Awake orig, global::RoR2.UI.PickupPickerPanel self);

@@ -29,9 +29,7 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         private static bool cloning;
 
-        // Runs when a scene is unloaded by LoadScene, after its objects are gone.
-        public static event Action<string> SceneLoaded;
-        public static string ActiveScene { get; private set; } = "";
+        public static string ActiveScene { get; private set; } = "splash";
 
         /// <summary>Runs one frame of dt seconds of real time (scaled by Time.timeScale for game time).</summary>
         public static void Step(float dt = 1f / 60f)
@@ -56,8 +54,9 @@ namespace UnityEngine
         public static void LoadScene(string name)
         {
             foreach (GameObject go in objects.ToArray()) if (go && !go.transform.parent && !go.dontDestroyOnLoad) DestroyNow(go);
+            string old = ActiveScene;
             ActiveScene = name;
-            SceneLoaded?.Invoke(name);
+            SceneManagement.SceneManager.Changed(old, name);
         }
 
         internal static IEnumerable<T> AllObjects<T>(bool includeInactive) where T : Object

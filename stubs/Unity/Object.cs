@@ -66,6 +66,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool dontDestroyOnLoad;
         private bool active = true;
+        private readonly string sceneName = Engine.ActiveScene;
 
         public GameObject() : this("New Game Object") { }
 
@@ -88,6 +89,7 @@ namespace UnityEngine
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
         public bool CompareTag(string t) => tag == t;
+        public SceneManagement.Scene scene => new SceneManagement.Scene { name = transform.root.gameObject.dontDestroyOnLoad ? "DontDestroyOnLoad" : transform.root.gameObject.sceneName };
         internal void SetActiveSilently(bool value) => active = value;
 
         public void SetActive(bool value)
@@ -177,7 +179,15 @@ namespace UnityEngine
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
     public class Light : Behaviour { }
-    public class Material : Object { }
+    public class Material : Object
+    {
+        private readonly System.Collections.Generic.Dictionary<string, int> ints = new System.Collections.Generic.Dictionary<string, int>();
+        public Material() { }
+        public Material(Material source) { name = source.name; renderQueue = source.renderQueue; foreach (var p in source.ints) ints[p.Key] = p.Value; }
+        public int renderQueue { get; set; } = 3000;
+        public void SetInt(string property, int value) => ints[property] = value;
+        public int GetInt(string property) => ints.TryGetValue(property, out int v) ? v : 0;
+    }
 
     public class Coroutine
     {

@@ -1,0 +1,72 @@
+using RoR2;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace VRMod
+{
+    // The laser trigger: a press on the laser's selection clicks it; held on a scroll list and moved,
+    // it drags the list.
+    internal static class LaserDrag
+    {
+        /// <summary>Laser travel, in the list's units, before a held trigger starts dragging.</summary>
+        private const float Threshold = 10f;
+
+        private static ScrollRect target;
+        private static float startY, startPosition;
+        private static bool prevHeld;
+
+        internal static bool Dragging { get; private set; }
+
+        internal static void Init()
+        {
+            RoR2Application.onUpdate += Tick;
+        }
+
+        private static void Tick()
+        {
+            bool held = GazeSelect.LaserActive && GazeSelect.LaserTriggerHeld;
+            if (held && !prevHeld)
+            {
+                var es = LocalUserManager.GetFirstLocalUser()?.eventSystem;
+                if (GazeSelect.LaserOnSelection)
+                    ExecuteEvents.Execute(es.currentSelectedGameObject, new PointerEventData(es), ExecuteEvents.pointerClickHandler);
+                target = null;
+                foreach (ScrollRect scroll in Object.FindObjectsOfType<ScrollRect>())
+                    if (scroll.vertical && scroll.content && LocalY(scroll, out startY)) { target = scroll; break; }
+                if (target) startPosition = target.verticalNormalizedPosition;
+            }
+            if (held && target && LocalY(target, out float y))
+            {
+                float moved = y - startY;
+                if (!Dragging && Mathf.Abs(moved) > Threshold)
+                {
+                    Dragging = true;
+                    StaticLogger.LogInfo("[VR laser] Dragging '" + target.name + "'.");
+                }
+                RectTransform view = target.viewport ? target.viewport : (RectTransform)target.transform;
+                float range = target.content.rect.height - view.rect.height;
+                if (Dragging && range > 0f) target.verticalNormalizedPosition = Mathf.Clamp01(startPosition - moved / range);
+            }
+            if (!held)
+            {
+                Dragging = false;
+                target = null;
+            }
+            prevHeld = held;
+        }
+
+        // Where the laser meets the list's viewport, in its units; false when it misses it.
+        private static bool LocalY(ScrollRect scroll, out float y)
+        {
+            y = 0f;
+            RectTransform view = scroll.viewport ? scroll.viewport : (RectTransform)scroll.transform;
+            Ray ray = MotionControls.GetHandBySide(GazeSelect.LaserLeft).uiRay;
+            var plane = new Plane(view.forward, view.position);
+            if (!plane.Raycast(ray, out float d)) return false;
+            Vector3 local = view.InverseTransformPoint(ray.GetPoint(d));
+            y = local.y;
+            return view.rect.Contains(new Vector2(local.x, local.y));
+        }
+    }
+}
