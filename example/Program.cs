@@ -14,16 +14,8 @@ Paths.SetRootPath(root);
 
 new GameObject("RoR2Application").AddComponent<RoR2Application>();
 Chainloader.Start(Path.Combine(AppContext.BaseDirectory, "VRMod.dll"));
+Engine.Run(frames);
 
-// A little of a run: damage numbers and sounds every frame, so the budgets have something to do.
-new GameObject("DamageNumberManager").AddComponent<DamageNumberManager>();
-for (int i = 0; i < frames; i++)
-{
-    DamageNumberManager.instance.SpawnDamageNumber(10f, Vector3.zero, false, TeamIndex.Monster, DamageColorIndex.Default);
-    Util.PlaySound("Play_UI_hit", null);
-    Engine.Step();
-}
-
-Console.WriteLine($"Ran {frames} frames ({Time.unscaledTime:0.0} s); {DamageNumberManager.instance.emitted} damage numbers shown.");
+Console.WriteLine($"Ran {frames} frames ({Time.unscaledTime:0.0} s).");
 Console.WriteLine("Config: " + Path.Combine(Paths.ConfigPath, "VRMod.cfg"));
 Console.WriteLine("Log: " + Paths.LogFilePath);

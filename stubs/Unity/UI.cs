@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's UI (UnityEngine, UnityEngine.UI, UnityEngine.SceneManagement):
 // canvases, graphics, selectables, scroll lists, masks, textures, layers and scenes. No drawing: a
-// graphic is its colour and its flags.
+// graphic is its colour and its flags. (HG, the game's helper library, is here too: nothing of it is called.)
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -198,42 +198,6 @@ namespace UnityEngine.UI
                 content.anchoredPosition = new Vector2(content.anchoredPosition.x, (1f - value) * range);
             }
         }
-    }
-}
-
-namespace TMPro
-{
-    // Stand-in for TextMesh Pro (TMPro): text graphics that hold their text and its settings, and
-    // the text input field.
-    using UnityEngine;
-    using UnityEngine.UI;
-
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514, BottomLeft = 1025, Bottom = 1026 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
-
-    public class TMP_FontAsset : Object { }
-
-    public class TMP_Text : MaskableGraphic
-    {
-        public string text { get; set; } = "";
-        public float fontSize { get; set; } = 36f;
-        public TMP_FontAsset font { get; set; }
-        public Material fontSharedMaterial { get; set; }
-        public Material fontMaterial { get; set; }
-        public TextAlignmentOptions alignment { get; set; }
-        public bool enableWordWrapping { get; set; }
-        public TextOverflowModes overflowMode { get; set; }
-    }
-
-    public class TextMeshProUGUI : TMP_Text { }
-
-    public class TMP_InputField : Selectable
-    {
-        public class SubmitEvent : UnityEngine.Events.UnityEvent<string> { }
-        public string text { get; set; } = "";
-        public float scrollSensitivity { get; set; } = 1f;
-        public Scrollbar verticalScrollbar { get; set; }
-        public SubmitEvent onSubmit { get; } = new SubmitEvent();
     }
 }
 
