@@ -56,6 +56,10 @@ namespace RoR2
             EffectCatalog.Add(Prefab("OmniImpactVFX", VFXAttributes.VFXPriority.Medium));
             NetworkSoundEventCatalog.Add("Play_item_proc_crit_cooldown");
             NetworkSoundEventCatalog.Add("Play_UI_item_land");
+            KeyItemCatalog.defs.Add(new KeyItemDef { name = "CursedBook", nameToken = "KEYITEM_CURSEDBOOK_NAME" });
+            CursedBookSpellCatalog.defs.Add(new CursedBookSpellDef { name = "Fireball", nameToken = "CURSEDBOOK_FIREBALL_NAME" });
+            Language.strings["KEYITEM_CURSEDBOOK_NAME"] = "Hallowed Concepts";
+            Language.strings["CURSEDBOOK_FIREBALL_NAME"] = "Fireball";
             Body("CommandoBody", survivor: true, flier: false);
             Body("Drone1Body", survivor: false, flier: true);
             Body("Enforcer2Body", survivor: true, flier: false);
