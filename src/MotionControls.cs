@@ -58,7 +58,9 @@ namespace VRMod
             if (!left) left = HandController.Create(XRNode.LeftHand);
             if (!right) right = HandController.Create(XRNode.RightHand);
             CharacterBody body = LocalUserManager.GetFirstLocalUser()?.cachedBody;
-            if (body != currentBody) SetHandPair(body);
+            // A destroyed body counts as none, so its hands go too.
+            if (!body) body = null;
+            if (!ReferenceEquals(body, currentBody)) SetHandPair(body);
             if (left) left.Follow(currentBody);
             if (right) right.Follow(currentBody);
             if (!currentBody && left && right) MenuHandsStep();

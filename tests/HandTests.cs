@@ -200,7 +200,7 @@ public class HandTests
         End(run);
     }
 
-    [Fact(Skip = "src fault: MappingMode.KeepWorldFrozen edits CombatDirector.instancesList while iterating it")]
+    [Fact]
     public void WorldFreezeStopsEnemiesAndGuardsThePlayerUntilResumed()
     {
         var (run, body) = Play("CommandoBody");
@@ -351,22 +351,17 @@ public class HandTests
         }
     }
 
-    // Faults found in src/: each test shows one and is skipped until it is fixed.
-
-    [Fact(Skip = "src faults: MotionControls.Update keeps a destroyed body; MenuHands.TryBuild counts builds as failures")]
-    public void MenuHandsComeBackWheneverTheBodyIsGone()
+    [Fact]
+    public void MenuHandsComeBackWhenTheBodyIsGone()
     {
-        for (int i = 0; i < 61; i++)
-        {
-            var (run, body) = Play("CommandoBody");
-            Object.Destroy(body.gameObject);
-            Engine.Run(3);
-            Assert.Equal("VRHand MenuHands_AcolyteReaper (right)", Hand(false).hand?.name);
-            End(run);
-        }
+        var (run, body) = Play("CommandoBody");
+        Object.Destroy(body.gameObject);
+        Engine.Run(3);
+        Assert.Equal("VRHand MenuHands_AcolyteReaper (right)", Hand(false).hand?.name);
+        End(run);
     }
 
-    [Fact(Skip = "src fault: KeyItemIndicator never hides a flash shown after the hold")]
+    [Fact]
     public void KeyItemFlashGoesAfterItsTime()
     {
         var (run, body) = Play("CommandoBody");

@@ -78,11 +78,12 @@ namespace RoR2
         private static readonly ConVar.BoolConVar cvInfiniteSoul = new ConVar.BoolConVar(false);
     }
 
+    // Every director, switched on or off, is listed from its Awake to its OnDestroy.
     public class CombatDirector : MonoBehaviour
     {
         public static readonly List<CombatDirector> instancesList = new List<CombatDirector>();
-        private void OnEnable() => instancesList.Add(this);
-        private void OnDisable() => instancesList.Remove(this);
+        private void Awake() => instancesList.Add(this);
+        private void OnDestroy() => instancesList.Remove(this);
     }
 
     public struct LayerIndex

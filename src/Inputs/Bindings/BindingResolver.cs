@@ -26,6 +26,7 @@ namespace VRMod.Inputs.Bindings
         internal static bool JustActivated(BindAction action) => active[(int)action] && !wasActive[(int)action];
 
         private static bool showingKeyItem;
+        private static float flashEnds;
 
         /// <summary>The key-item chords, for the wrist panel.</summary>
         internal static string KeyItemHint() =>
@@ -106,11 +107,16 @@ namespace VRMod.Inputs.Bindings
             }
             Chord use = BindingActions.ChordOf(BindAction.UseKeyItem);
             bool holding = use.HasModifier && PhysicalState.Down(Hand(use.Modifier));
-            if (holding || showingKeyItem) KeyItemIndicator.Show(holding, slot);
+            // Once more after a flash has run out, so the panel hides.
+            bool flashOver = flashEnds > 0f && Time.unscaledTime >= flashEnds;
+            if (holding || showingKeyItem || flashOver) KeyItemIndicator.Show(holding, slot);
+            if (flashOver) flashEnds = 0f;
             showingKeyItem = holding;
-            if (JustActivated(BindAction.UseKeyItem)) KeyItemIndicator.Flash(slot, "Used");
-            if (JustActivated(BindAction.NextElement)) KeyItemIndicator.Flash(slot, "Element  ►");
-            if (JustActivated(BindAction.PrevElement)) KeyItemIndicator.Flash(slot, "◄  Element");
+            string flash = JustActivated(BindAction.UseKeyItem) ? "Used" : JustActivated(BindAction.NextElement) ? "Element  ►"
+                : JustActivated(BindAction.PrevElement) ? "◄  Element" : null;
+            if (flash == null) return;
+            KeyItemIndicator.Flash(slot, flash);
+            flashEnds = Time.unscaledTime + 1.5f;
         }
 
         // Press: held. Hold: held past the tap time.
