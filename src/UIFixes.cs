@@ -25,12 +25,11 @@ namespace VRMod
             RoR2Application.onUpdate += Tick;
         }
 
-        /// <summary>The local camera rig's UI camera (any rig's in the menus).</summary>
+        /// <summary>The local camera rig's UI camera.</summary>
         internal static Camera GetUICamera()
         {
             if (cachedUICam) return cachedUICam;
             CameraRigController rig = Utils.localCameraRig;
-            if (!rig && CameraRigController.readOnlyInstancesList.Count > 0) rig = CameraRigController.readOnlyInstancesList[0];
             cachedUICam = rig ? rig.uiCam : null;
             return cachedUICam;
         }

@@ -8,7 +8,15 @@ namespace VRMod
     {
         internal static bool IsLocalBody(CharacterBody body) => body && LocalUserManager.GetFirstLocalUser()?.cachedBody == body;
 
-        internal static CameraRigController localCameraRig => LocalUserManager.GetFirstLocalUser()?.cameraRigController;
+        // The local user's camera rig; in the menus, where no user has one, the menu's rig.
+        internal static CameraRigController localCameraRig
+        {
+            get
+            {
+                CameraRigController rig = LocalUserManager.GetFirstLocalUser()?.cameraRigController;
+                return rig ? rig : CameraRigController.readOnlyInstancesList.Count > 0 ? CameraRigController.readOnlyInstancesList[0] : null;
+            }
+        }
 
         // A menu has the cursor (the main menu, the pause screen, a picker).
         internal static bool isUsingUI
