@@ -67,6 +67,15 @@ namespace RoR2
             swap.acolyteModel.name = "AcolyteForm";
             swap.reaperModel = Arms(model, "ReaperForm");
             swap.reaperModel.SetActive(false);
+            // Pickup 0 is an item, pickup 1 an equipment whose description has no text in this
+            // language (its pickup text stands in); drone 0.
+            foreach (string text in new[] { "Syringe", "Attack speed", "Fuel Array", "Blasts", "Gunner Drone", "Shoots" })
+                Language.strings[text.ToUpperInvariant()] = text;
+            ItemCatalog.defs.Add(new ItemDef { nameToken = "SYRINGE", descriptionToken = "ATTACK SPEED" });
+            EquipmentCatalog.defs.Add(new EquipmentDef { nameToken = "FUEL ARRAY", descriptionToken = "FUEL ARRAY DESC", pickupToken = "BLASTS" });
+            PickupCatalog.defs.Add(new PickupDef { itemIndex = 0 });
+            PickupCatalog.defs.Add(new PickupDef { equipmentIndex = 0 });
+            DroneCatalog.defs.Add(new DroneDef { nameToken = "GUNNER DRONE", descriptionToken = "SHOOTS" });
         }
 
         // A model form: two arms, each with its hand, drawn by a renderer under the hand.

@@ -204,7 +204,8 @@ namespace UnityEngine
 
         private static GameObject CopyTree(GameObject source, Dictionary<object, object> map)
         {
-            var copy = new GameObject(source.name);
+            var copy = source.transform is RectTransform ? new GameObject(source.name, typeof(RectTransform)) : new GameObject(source.name);
+            if (source.transform is RectTransform s && copy.transform is RectTransform r) { r.anchorMin = s.anchorMin; r.anchorMax = s.anchorMax; r.pivot = s.pivot; r.sizeDelta = s.sizeDelta; }
             map[source] = copy;
             map[source.transform] = copy.transform;
             copy.SetActiveSilently(source.activeSelf);

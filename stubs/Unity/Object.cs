@@ -103,6 +103,12 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            // As Unity does for the UI components that require one, the Transform becomes a RectTransform.
+            if ((typeof(Canvas).IsAssignableFrom(type) || typeof(UI.Graphic).IsAssignableFrom(type)) && transform is not RectTransform)
+            {
+                int i = components.IndexOf(transform);
+                components[i] = transform = transform.ToRect();
+            }
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             components.Add(c);

@@ -49,6 +49,16 @@ namespace UnityEngine
             Engine.Refresh(gameObject);
         }
 
+        // The same place in the hierarchy as a RectTransform (Unity's swap when a UI component is added).
+        internal RectTransform ToRect()
+        {
+            var rt = new RectTransform { localPosition = localPosition, localRotation = localRotation, localScale = localScale, gameObject = gameObject };
+            rt.parentTransform = parentTransform;
+            if (parentTransform) parentTransform.children[parentTransform.children.IndexOf(this)] = rt;
+            foreach (Transform c in children) { c.parentTransform = rt; rt.children.Add(c); }
+            return rt;
+        }
+
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
         public Vector3 position
