@@ -842,7 +842,7 @@ namespace VRMod
             // A ray to the left or right of the viewport does not scroll.
             if (local.x < r.xMin || local.x > r.xMax) return;
             // 0 is the bottom edge of the viewport and 1 is the top.
-            float v = Mathf.InverseLerp(r.yMin, r.yMax, local.y);
+            float v = (local.y - r.yMin) / r.height;
             float dir = 0f;
             // The top zone starts at 0.85 (1 − EdgeZone). For example, v = 0.925 gives dir 0.5,
             // and at the bottom v = 0.05 gives about −0.67.

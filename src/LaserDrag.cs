@@ -25,6 +25,7 @@ namespace VRMod
 
         private static void Tick()
         {
+            GazeSelect.UpdateLaserHand();
             bool held = GazeSelect.LaserActive && GazeSelect.LaserTriggerHeld;
             if (held && !prevHeld)
             {

@@ -137,7 +137,7 @@ namespace VRMod
                 // seconds.
                 if (converted && dumpsThisScene < 3)
                     DumpMenuTree("after world-space conversion");
-                else if (!lateDumpDone && Time.unscaledTime - sceneLoadedAt > 4f)
+                else if (dumpsThisScene < 3 && !lateDumpDone && Time.unscaledTime - sceneLoadedAt > 4f)
                 {
                     lateDumpDone = true;
                     DumpMenuTree("4 s after the mode scene loaded");

@@ -13,11 +13,11 @@ namespace VRMod
         private const float KeySize = 100f;
 
         private static GameObject panel;
-        private static TMP_InputField field;
+        private static TMP_InputField input;
         private static RectTransform hoveredKey;
         private static bool prevPress;
 
-        internal static bool IsOpen => panel && panel.activeSelf && field;
+        internal static bool IsOpen => panel && panel.activeSelf && input;
 
         internal static void Init()
         {
@@ -45,8 +45,11 @@ namespace VRMod
         {
             var es = LocalUserManager.GetFirstLocalUser()?.eventSystem;
             GameObject sel = es ? es.currentSelectedGameObject : null;
+            GazeSelect.UpdateLaserHand();
             if (!IsOpen)
             {
+                // A keyboard whose field has gone is hidden.
+                if (panel && panel.activeSelf) panel.SetActive(false);
                 TMP_InputField selected = sel ? sel.GetComponent<TMP_InputField>() : null;
                 if (selected) Open(selected);
                 return;
@@ -59,7 +62,7 @@ namespace VRMod
 
         private static void Open(TMP_InputField target)
         {
-            field = target;
+            input = target;
             if (!panel) Build();
             panel.SetActive(true);
             UIFixes.CanvasToWorldSpace(panel, new Vector2(11 * KeySize, 5 * KeySize), new Vector3(0f, -0.6f, 1.5f), UIFixes.menuScale);
@@ -72,15 +75,15 @@ namespace VRMod
             switch (key)
             {
                 case "Enter":
-                    field.onSubmit.Invoke(field.text);
+                    input.onSubmit.Invoke(input.text);
                     panel.SetActive(false);
                     if (es) es.SetSelectedGameObject(null);
                     StaticLogger.LogInfo("[VR keyboard] Closed.");
-                    field = null;
+                    input = null;
                     return;
-                case "Back": if (field.text.Length > 0) field.text = field.text.Substring(0, field.text.Length - 1); return;
-                case "Space": field.text += " "; return;
-                default: field.text += key; return;
+                case "Back": if (input.text.Length > 0) input.text = input.text.Substring(0, input.text.Length - 1); return;
+                case "Space": input.text += " "; return;
+                default: input.text += key; return;
             }
         }
 

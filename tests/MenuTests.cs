@@ -285,7 +285,7 @@ public class MenuTests : IDisposable
         Assert.Equal("", FocusText);
     }
 
-    [Fact(Skip = "src fault: VRKeyboard.IsOpen is always false")]
+    [Fact]
     public void KeyboardTypesByGazeAndAAndEnterSubmits()
     {
         var field = Add<TMP_InputField>(Menu(controllers: true), 0, 0, 400, 80);
@@ -315,7 +315,8 @@ public class MenuTests : IDisposable
         Engine.Run(2, 0.2f);
         Assert.True(LaserDrag.Dragging);
         Assert.NotSame(beside.gameObject, Selected);
-        Set(Right, Trigger, false);
+        Set(Right, Trigger, false, 2);
+        Assert.False(LaserDrag.Dragging);
     }
 
     [Fact]
