@@ -110,7 +110,7 @@ namespace VRMod.Inputs.Bindings
 
                 case Phase.WaitButtonRelease:
                     // Another button pressed while the first is held: the first is its modifier.
-                    for (int i = 1; i < 29 && modifier == PhysicalInput.None && !PhysicalState.IsDirectional(button); i++)
+                    for (int i = 1; i < 29 && modifier == PhysicalInput.None; i++)
                     {
                         var next = (PhysicalInput)i;
                         if (next == button || !PhysicalState.JustPressed(next)) continue;
