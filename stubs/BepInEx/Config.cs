@@ -123,7 +123,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
         public IEnumerable<ConfigDefinition> Keys => entries.Keys;
         public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
 
@@ -174,7 +173,6 @@ namespace BepInEx.Configuration
                 }
             }
             finally { SaveOnConfigSet = save; }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()

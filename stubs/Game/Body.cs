@@ -184,8 +184,6 @@ namespace RoR2
         internal static readonly List<GameObject> prefabs = new List<GameObject>();
 
         public static GameObject FindBodyPrefab(string bodyName) => prefabs.Find(p => p.name == bodyName);
-        public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)prefabs.FindIndex(p => p.name == bodyName);
-        public static GameObject GetBodyPrefab(BodyIndex bodyIndex) => (int)bodyIndex >= 0 && (int)bodyIndex < prefabs.Count ? prefabs[(int)bodyIndex] : null;
     }
 
     public class CameraRigController : MonoBehaviour

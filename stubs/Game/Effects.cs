@@ -28,7 +28,6 @@ namespace RoR2
     {
         private static readonly List<EffectDef> defs = new List<EffectDef>();
 
-        public static int effectCount => defs.Count;
         public static EffectDef GetEffectDef(EffectIndex index) => (int)index >= 0 && (int)index < defs.Count ? defs[(int)index] : null;
 
         public static EffectIndex FindEffectIndexFromPrefab(GameObject prefab)

@@ -211,7 +211,6 @@ namespace EntityStates.Enforcer
 {
     public class BaseShieldDashPrepCharge : TimedState { }
     public class ProxyShieldDash : TimedState { }
-    public class ShieldDashOverlapAttack : TimedState { }
 }
 
 namespace On.RoR2

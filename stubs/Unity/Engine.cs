@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): the player loop. Unity runs it inside the game's
 // process; here the example and the tests call Engine.Step to run one frame: Start, Update,
-// coroutines, LateUpdate, end-of-frame coroutines, then the Destroy calls of that frame.
+// coroutines, LateUpdate, then the Destroy calls of that frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,10 +15,8 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
     }
 
     public static class Engine
@@ -41,9 +39,8 @@ namespace UnityEngine
             Time.time += Time.deltaTime;
             foreach (MonoBehaviour mb in Live()) if (!mb.started && mb.isActiveAndEnabled) { mb.started = true; Send(mb, "Start"); }
             foreach (MonoBehaviour mb in Live()) if (mb.started && mb.isActiveAndEnabled) Send(mb, "Update");
-            RunCoroutines(false);
+            RunCoroutines();
             foreach (MonoBehaviour mb in Live()) if (mb.started && mb.isActiveAndEnabled) Send(mb, "LateUpdate");
-            RunCoroutines(true);
             foreach (var (obj, at) in pendingDestroy.ToArray())
                 if (at <= Time.time) { pendingDestroy.Remove((obj, at)); DestroyNow(obj); }
         }
@@ -156,17 +153,16 @@ namespace UnityEngine
             foreach (Coroutine co in coroutines) if (co.owner == (object)owner) co.done = true;
         }
 
-        private static void RunCoroutines(bool endOfFrame)
+        private static void RunCoroutines()
         {
             foreach (Coroutine co in coroutines.ToArray())
-                if (!co.done && co.endOfFrame == endOfFrame && co.waitUntil <= Time.time) Advance(co);
+                if (!co.done && co.waitUntil <= Time.time) Advance(co);
             coroutines.RemoveAll(c => c.done);
         }
 
         // Runs the coroutine to its next yield; a yielded IEnumerator (or Coroutine) runs nested first.
         private static void Advance(Coroutine co)
         {
-            co.endOfFrame = false;
             co.waitUntil = 0f;
             while (co.stack.Count > 0)
             {
@@ -177,8 +173,6 @@ namespace UnityEngine
                 {
                     case IEnumerator nested: co.stack.Push(nested); continue;
                     case WaitForSeconds w: co.waitUntil = Time.time + w.seconds; return;
-                    case WaitForSecondsRealtime r: co.waitUntil = Time.time + r.seconds; return;
-                    case WaitForEndOfFrame: co.endOfFrame = true; return;
                     default: return;
                 }
             }

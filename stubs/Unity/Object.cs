@@ -192,7 +192,6 @@ namespace UnityEngine
         public Material(Material source) { name = source.name; renderQueue = source.renderQueue; foreach (var p in source.ints) ints[p.Key] = p.Value; }
         public int renderQueue { get; set; } = 3000;
         public void SetInt(string property, int value) => ints[property] = value;
-        public int GetInt(string property) => ints.TryGetValue(property, out int v) ? v : 0;
     }
 
     public class Coroutine
@@ -200,21 +199,14 @@ namespace UnityEngine
         internal readonly Stack<System.Collections.IEnumerator> stack = new Stack<System.Collections.IEnumerator>();
         internal MonoBehaviour owner;
         internal float waitUntil;
-        internal bool endOfFrame;
         internal bool done;
     }
 
     public class YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSecondsRealtime(float seconds) { this.seconds = seconds; }
     }
 
     public class MonoBehaviour : Behaviour
@@ -222,14 +214,5 @@ namespace UnityEngine
         internal bool awoken, started, wasLive;
 
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
-        public void Invoke(string method, float delay) => StartCoroutine(Delayed(method, delay));
-
-        private System.Collections.IEnumerator Delayed(string method, float delay)
-        {
-            yield return new WaitForSeconds(delay);
-            Engine.Send(this, method);
-        }
     }
 }

@@ -16,11 +16,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root => parentTransform ? parentTransform.root : this;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentTransform ? parentTransform.children.IndexOf(this) : 0;
-        public void SetAsLastSibling() { if (parentTransform) { parentTransform.children.Remove(this); parentTransform.children.Add(this); } }
-        public void SetAsFirstSibling() { if (parentTransform) { parentTransform.children.Remove(this); parentTransform.children.Insert(0, this); } }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public bool IsChildOf(Transform other)
@@ -75,7 +70,6 @@ namespace UnityEngine
 
         public Vector3 lossyScale => parentTransform ? Vector3.Scale(parentTransform.lossyScale, localScale) : localScale;
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -93,13 +87,8 @@ namespace UnityEngine
             return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
 
         // A direct child by name, or a path of names separated by '/'.
         public Transform Find(string path)

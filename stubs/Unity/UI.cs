@@ -32,7 +32,6 @@ namespace UnityEngine
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 
     public class CanvasRenderer : Component { }
@@ -46,7 +45,6 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -80,7 +78,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action> listeners = new List<Action>();
         public void AddListener(Action call) => listeners.Add(call);
-        public void RemoveListener(Action call) => listeners.Remove(call);
         public void Invoke() { foreach (Action a in listeners.ToArray()) a(); }
     }
 
@@ -158,12 +155,11 @@ namespace UnityEngine.UI
         public virtual void OnPointerExit(PointerEventData eventData) => isPointerInside = false;
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
         public virtual void OnPointerClick(PointerEventData eventData) { if (IsActive() && IsInteractable()) onClick.Invoke(); }
-        public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable()) onClick.Invoke(); }
         private bool IsActive() => isActiveAndEnabled;
     }
 
@@ -178,7 +174,6 @@ namespace UnityEngine.UI
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool vertical { get; set; } = true;
-        public bool horizontal { get; set; }
         public Scrollbar verticalScrollbar { get; set; }
         public Scrollbar horizontalScrollbar { get; set; }
         public float scrollSensitivity { get; set; } = 1f;
