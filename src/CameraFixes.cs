@@ -30,8 +30,7 @@ namespace VRMod
             string form = MotionControls.FormName(body);
             float viewScale = ModConfig.BindRuntimeHand(form, "ViewScale", 0f, "View scale for this form; 0 keeps the game's. Live on the next form change.").Value;
             ModConfig.FlushIfDirty();
-            Transform space = rig.sceneCam.transform.parent ? rig.sceneCam.transform.parent : rig.transform;
-            if (viewScale > 0f) space.localScale = Vector3.one * viewScale;
+            if (viewScale > 0f) HandController.TrackingSpace(rig).localScale = Vector3.one * viewScale;
             StaticLogger.LogInfo("[VR view] Re-anchored for '" + form + "' (" + reason + "), view scale " + (viewScale > 0f ? viewScale.ToString("0.##") : "unchanged") + ".");
         }
     }

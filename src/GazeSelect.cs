@@ -676,7 +676,7 @@ namespace VRMod
             prevA = a;
         }
 
-        private static bool Hit(RectTransform rt, UnityEngine.Ray ray, out float d, out Vector3 point) {
+        internal static bool Hit(RectTransform rt, UnityEngine.Ray ray, out float d, out Vector3 point) {
             d = 0f; point = Vector3.zero;
             if (!rt) return false;
             var plane = new Plane(rt.forward, rt.position);

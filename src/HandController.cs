@@ -93,7 +93,7 @@ namespace VRMod
         {
             InputDevice device = InputDevices.GetDeviceAtXRNode(xrNode);
             CameraRigController rig = Utils.localCameraRig;
-            Transform space = rig && rig.sceneCam ? (rig.sceneCam.transform.parent ? rig.sceneCam.transform.parent : rig.transform) : null;
+            Transform space = TrackingSpace(rig);
             if (transform.parent != space) transform.SetParent(space, false);
             if (device.TryGetFeatureValue(CommonUsages.devicePosition, out Vector3 p)) transform.localPosition = p;
             if (device.TryGetFeatureValue(CommonUsages.deviceRotation, out Quaternion r)) transform.localRotation = r;
@@ -114,6 +114,10 @@ namespace VRMod
             cylinder.transform.localScale = new Vector3(0.005f, length / 2f, 0.005f);
             cylinder.transform.localPosition = new Vector3(0f, 0f, length / 2f);
         }
+
+        /// <summary>What the scene camera moves in: its parent, else the rig; null without a rig.</summary>
+        internal static Transform TrackingSpace(CameraRigController rig) =>
+            rig && rig.sceneCam ? (rig.sceneCam.transform.parent ? rig.sceneCam.transform.parent : rig.transform) : null;
 
         // The form the body does not show (the Acolyte's other form).
         private static Transform HiddenForm(CharacterBody body)

@@ -63,11 +63,9 @@ namespace VRMod
             y = 0f;
             RectTransform view = scroll.viewport ? scroll.viewport : (RectTransform)scroll.transform;
             Ray ray = MotionControls.GetHandBySide(GazeSelect.LaserLeft).uiRay;
-            var plane = new Plane(view.forward, view.position);
-            if (!plane.Raycast(ray, out float d)) return false;
-            Vector3 local = view.InverseTransformPoint(ray.GetPoint(d));
-            y = local.y;
-            return view.rect.Contains(new Vector2(local.x, local.y));
+            if (!GazeSelect.Hit(view, ray, out _, out Vector3 point)) return false;
+            y = view.InverseTransformPoint(point).y;
+            return true;
         }
     }
 }

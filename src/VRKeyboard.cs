@@ -29,15 +29,8 @@ namespace VRMod
         {
             hoveredKey = null;
             if (!IsOpen) return null;
-            var plane = new Plane(panel.transform.forward, panel.transform.position);
-            if (!plane.Raycast(ray, out float d)) return null;
-            Vector3 point = ray.GetPoint(d);
             foreach (Transform key in panel.transform)
-            {
-                var rt = (RectTransform)key;
-                Vector3 local = rt.InverseTransformPoint(point);
-                if (rt.rect.Contains(new Vector2(local.x, local.y))) hoveredKey = rt;
-            }
+                if (GazeSelect.Hit((RectTransform)key, ray, out _, out _)) hoveredKey = (RectTransform)key;
             return hoveredKey;
         }
 

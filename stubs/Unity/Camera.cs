@@ -12,6 +12,7 @@ namespace UnityEngine
         public float depth { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
+        // No renderer here: every camera reports the forward path it would draw with.
         public RenderingPath actualRenderingPath => RenderingPath.Forward;
 
         public void CopyFrom(Camera other)
