@@ -1,4 +1,5 @@
 using RoR2;
+using RoR2.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -30,7 +31,8 @@ namespace VRMod
             if (held && !prevHeld)
             {
                 var es = LocalUserManager.GetFirstLocalUser()?.eventSystem;
-                if (GazeSelect.LaserOnSelection)
+                // Stands where the game's click on A stands: buttons the game ignores A on are left to GazeSelect's press.
+                if (GazeSelect.LaserOnSelection && !(es.currentSelectedGameObject.GetComponent<MPButton>() is MPButton b && b.disableGamepadClick))
                     ExecuteEvents.Execute(es.currentSelectedGameObject, new PointerEventData(es), ExecuteEvents.pointerClickHandler);
                 target = null;
                 foreach (ScrollRect scroll in Object.FindObjectsOfType<ScrollRect>())

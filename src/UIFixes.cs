@@ -18,7 +18,8 @@ namespace VRMod
         /// <summary>The HUD's item inventory, once it is on the wrist.</summary>
         internal static Transform WristInventory;
 
-        private static readonly HashSet<HUD> wristDone = new HashSet<HUD>();
+        /// <summary>Each HUD done, with what it put on the wrist.</summary>
+        private static readonly Dictionary<HUD, List<Transform>> wristDone = new Dictionary<HUD, List<Transform>>();
 
         internal static void Init()
         {
@@ -52,6 +53,9 @@ namespace VRMod
 
         private static void Tick()
         {
+            // What an ended run's HUD put on the wrist goes with it.
+            foreach (HUD gone in new List<HUD>(wristDone.Keys))
+                if (!gone) { wristDone[gone].ForEach(t => { if (t) Object.Destroy(t.gameObject); }); wristDone.Remove(gone); }
             if (!GetUICamera()) return;
             foreach (MonoBehaviour screen in Object.FindObjectsOfType<MonoBehaviour>())
             {
@@ -69,18 +73,20 @@ namespace VRMod
         private static void ToWrist(HUD hud)
         {
             HandController left = MotionControls.GetHandBySide(true);
-            if (wristDone.Contains(hud) || !left || !left.smallHud) return;
-            wristDone.Add(hud);
+            if (wristDone.ContainsKey(hud) || !left || !left.smallHud) return;
+            var moved = wristDone[hud] = new List<Transform>();
             Transform wrist = left.smallHud.Canvas.transform;
             if (hud.itemInventoryDisplay)
             {
                 WristInventory = hud.itemInventoryDisplay.transform;
                 WristInventory.SetParent(wrist, false);
+                moved.Add(WristInventory);
             }
             ChatBox chat = hud.GetComponentInChildren<ChatBox>(true);
             if (chat && chat.transform.parent is RectTransform cluster)
             {
                 cluster.SetParent(wrist, false);
+                moved.Add(cluster);
                 WristChatBox.Attach(cluster, hud);
             }
             Utils.SetLayerRecursive(wrist.gameObject, LayerIndex.ui.intVal);

@@ -179,10 +179,14 @@ public class MenuTests : IDisposable
     public void LaserMovesToTheOtherHandsTriggerAndClicks()
     {
         var menu = Menu(controllers: true, gaze: false);
-        var (right, left) = (Add<MPButton>(menu, 200, 0), Add<MPButton>(menu, -200, 0));
+        var car = Add<CarouselController>(menu, -200, 0);
+        (car.choices, car.selectionIndex) = (new string[4], 1);
+        var (right, left) = (Add<MPButton>(menu, 200, 0), Add<MPButton>(car, 0, 0));
         Add<MPButton>(menu, 0, 0); // ahead of the head
         int clicks = 0;
-        foreach (var b in new[] { right, left }) b.onClick.AddListener(() => clicks++);
+        right.onClick.AddListener(() => clicks++);
+        left.disableGamepadClick = true; // stepped by GazeSelect's press alone
+        left.onClick.AddListener(() => car.MoveCarousel(1));
         Point(Right, 0.3f, 0);
         Point(Left, -0.3f, 0);
         Engine.Run(2, 0.2f);
@@ -190,12 +194,14 @@ public class MenuTests : IDisposable
         Press(Left, Trigger);
         Assert.Equal((true, left.gameObject, 0), (GazeSelect.LaserLeft, Selected, clicks));
         Press(Left, Trigger);
-        Assert.Equal(1, clicks);
+        Assert.Equal((0, 2), (clicks, car.selectionIndex));
         Left.SetFeatureValue(CommonUsages.deviceRotation, Quaternion.Euler(-90, 0, 0));
         Engine.Step(0.2f);
         Assert.Null(Selected);
         Press(Right, Trigger);
         Assert.False(GazeSelect.LaserLeft);
+        Press(Right, Trigger);
+        Assert.Equal(1, clicks);
     }
 
     [Fact]
@@ -251,7 +257,7 @@ public class MenuTests : IDisposable
         var scroll = List(Menu());
         scroll.gameObject.AddComponent<ScrollToSelection>();
         Scrolled(scroll, 0.6f);
-        Assert.Equal(0, Scrolled(scroll, 0.6f)); // neither the edge nor ScrollToSelection moves it
+        Assert.Equal((0f, 0f), (Scrolled(scroll, 0.6f), Scrolled(scroll, 1.2f))); // neither the edge, above the list nor ScrollToSelection moves it
         float near = Scrolled(scroll, 0.9f), nearer = Scrolled(scroll, 0.98f), bottom = Scrolled(scroll, 0.05f);
         Assert.True(near > 0.01f && nearer > 1.5f * near && bottom < -0.01f, $"{near} {nearer} {bottom}");
     }
@@ -333,6 +339,7 @@ public class MenuTests : IDisposable
         Rig();
         Engine.Step(0.5f);
         Assert.Equal(new[] { WorldSpace, WorldSpace, ScreenSpaceOverlay }, canvases.Select(c => c.renderMode));
+        Add<MPButton>(Screen("Later"), 0, 0); // its conversion makes the third dump: no late one after it
         Engine.Run(20, 0.5f);
         Assert.Equal(3, Log.Count(l => l.Contains("[VR menu dump]")));
     }
@@ -340,8 +347,8 @@ public class MenuTests : IDisposable
     [Fact]
     public void WristChatIsTallNeverFadesAndDoesNotScroll()
     {
-        var hud = Menu(controllers: true);
-        hud.gameObject.AddComponent<HUD>();
+        var hud = Menu(controllers: true).gameObject.AddComponent<HUD>();
+        hud.itemInventoryDisplay = Add<ItemInventoryDisplay>(hud, 0, -400);
         var cluster = Rect(hud, 0, 0, 400, 300);
         var chat = Add<ChatBox>(cluster, 0, 0, 400, 300);
         (chat.fadeGroup, chat.standardChatboxRect, chat.expandedChatboxRect) = (chat.gameObject.AddComponent<CanvasGroup>(), Rect(chat, 0, 0, 400, 100), Rect(chat, 0, 0, 400, 300));
@@ -355,5 +362,13 @@ public class MenuTests : IDisposable
         ModConfig.WristChatNoFade.Value = false;
         Engine.Step(0.5f);
         Assert.Equal(0.5f, chat.fadeGroup.alpha);
+        // The run ends: what its HUD put on the wrist goes; the next HUD's parts are the only ones there.
+        Object.DestroyImmediate(hud.gameObject);
+        var next = Screen("Next").gameObject.AddComponent<HUD>();
+        next.itemInventoryDisplay = Add<ItemInventoryDisplay>(next, 0, -400);
+        Add<ChatBox>(Rect(next, 0, 0, 400, 300), 0, 0);
+        Engine.Step();
+        var wrist = MotionControls.GetHandBySide(true).smallHud.Canvas;
+        Assert.Equal((1, 1, next.itemInventoryDisplay.transform), (wrist.GetComponentsInChildren<ChatBox>(true).Length, wrist.GetComponentsInChildren<ItemInventoryDisplay>(true).Length, UIFixes.WristInventory));
     }
 }

@@ -109,16 +109,9 @@ namespace VRMod.Inputs.Bindings
                     break;
 
                 case Phase.WaitButtonRelease:
-                    // Another button pressed while the first is held: the first is its modifier.
+                    // Another input pressed while the first is held: WaitPress makes the held one its modifier.
                     for (int i = 1; i < 29 && modifier == PhysicalInput.None; i++)
-                    {
-                        var next = (PhysicalInput)i;
-                        if (next == button || !PhysicalState.JustPressed(next)) continue;
-                        modifier = button;
-                        button = next;
-                        pressedAt = now;
-                        if (PhysicalState.IsDirectional(button)) { Commit(ChordMode.Press); return; }
-                    }
+                        if (PhysicalState.JustPressed((PhysicalInput)i)) goto case Phase.WaitPress;
                     // Held past the decision time with no release: a hold binding.
                     if (now - pressedAt >= HoldDecision) { Commit(ChordMode.Hold); break; }
 
