@@ -229,16 +229,16 @@ namespace VRMod
                 return null;
             if (attempts >= 60)
                 return null;
-            // The 60th call still tries to build and logs once. From the 61st call on, the method
-            // returns null. The counter is static, so both hands share the 60 attempts, and it
-            // only counts once the source exists.
-            if (++attempts == 60)
-                StaticLogger.LogWarning("[VR menu hands] Reaper hand could not be baked after 60"
-                    + " tries - using the sphere/cylinder pointer.");
 
             Hand hand = RuntimeHands.TryBuildHand(controller, ConfigName, src, hiddenForm);
             if (!hand)
             {
+                // The 60th failure logs once; from then on the method returns null. The counter is
+                // static, so both hands share the 60 attempts, and it only counts once the source
+                // exists.
+                if (++attempts == 60)
+                    StaticLogger.LogWarning("[VR menu hands] Reaper hand could not be baked after 60"
+                        + " tries - using the sphere/cylinder pointer.");
                 // Logs at most once per 10 s of unscaled time, so the log is still throttled while
                 // the game is paused.
                 if (Time.unscaledTime >= nextLog)

@@ -100,7 +100,7 @@ namespace VRMod
                 ProjectileGhostController oldest = visible.First.Value;
                 visible.RemoveFirst();
                 nodes.Remove(oldest);
-                if (oldest) Hide(oldest);
+                if (oldest) { Hide(oldest); hiddenCount++; }
             }
             // hidden includes hidden boomerangs, so the peak counts every tracked player ghost.
             int alive = visible.Count + hidden.Count;
@@ -118,7 +118,6 @@ namespace VRMod
             foreach (Light l in ghost.GetComponentsInChildren<Light>())
                 if (l.enabled) { l.enabled = false; h.lights.Add(l); }
             hidden[ghost] = h;
-            hiddenCount++;
         }
 
         // Stops tracking the ghost and switches back on whatever was hidden.

@@ -98,8 +98,10 @@ namespace VRMod
                 }
                 if (chatBox.scrollRect)
                 {
-                    // Detaching the scrollbars keeps a disabled ScrollRect from leaving them
-                    // visible at a stale position.
+                    // Hidden and detached, so a disabled ScrollRect leaves no scrollbar visible
+                    // at a stale position.
+                    foreach (var bar in new[] { chatBox.scrollRect.verticalScrollbar, chatBox.scrollRect.horizontalScrollbar })
+                        if (bar) bar.gameObject.SetActive(false);
                     chatBox.scrollRect.verticalScrollbar = null;
                     chatBox.scrollRect.horizontalScrollbar = null;
                     chatBox.scrollRect.enabled = false;

@@ -33,6 +33,9 @@ namespace VRMod.Inputs
         /// <summary>Kind of the current flash note.</summary>
         private static string flashKind;
 
+        /// <summary>Slot of the last Show or Flash, so a status change redraws the same readout.</summary>
+        private static KeyItemSlot lastSlot;
+
         /// <summary>
         /// Show a transient note on the wrist panel while neither the hold readout nor a flash
         /// is up. Passing null clears it.
@@ -40,9 +43,8 @@ namespace VRMod.Inputs
         internal static void SetStatus(string text)
         {
             statusText = text;
-            // No slot is passed; the status branch needs none, and the other branches fall back to
-            // the plain "Key item" name.
-            Refresh(null);
+            // A hold or flash still showing is redrawn with its own slot.
+            Refresh(lastSlot);
         }
 
         /// <summary>Show a short note about the key item for 1.5 seconds.</summary>
@@ -113,6 +115,7 @@ namespace VRMod.Inputs
 
         private static void Refresh(KeyItemSlot slot)
         {
+            lastSlot = slot;
             bool flashing = Time.unscaledTime < flashUntil;
             // Nothing to show: the panel is hidden but kept for reuse, and it is never created
             // just to stay hidden.

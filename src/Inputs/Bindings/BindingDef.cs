@@ -175,7 +175,9 @@ namespace VRMod.Inputs.Bindings
             // An unbound action never conflicts.
             if (d.Current.IsNone) return result;
             foreach (var o in All)
-                if (!ReferenceEquals(o, d) && Equals(o.Current, d.Current)) result.Add(o);
+                if (!ReferenceEquals(o, d) && o.Current.Button == d.Current.Button && o.Current.Modifier == d.Current.Modifier
+                    && (o.Current.Mode == d.Current.Mode || o.Current.Mode == ChordMode.Press || d.Current.Mode == ChordMode.Press))
+                    result.Add(o);
             return result;
         }
     }
