@@ -452,7 +452,7 @@ namespace VRMod
                 gazeSelected = null;
             }
             var cur = es.currentSelectedGameObject;
-            // Keeps the gaze's own current selection while the ray stays within EdgeZone (15% of
+            // Keeps the gaze's own current selection while the ray stays within StickyMargin (15% of
             // its width and height on each side) of it. A child of the current widget may still
             // take over.
             if (best && cur && cur != best.gameObject && cur == gazeSelected
@@ -461,7 +461,7 @@ namespace VRMod
                 var kept = cur.GetComponent<Selectable>();
                 var keptR = cur.transform as RectTransform;
                 if (kept && kept.isActiveAndEnabled && kept.IsInteractable()
-                    && HitWithMargin(keptR, ray, EdgeZone)) {
+                    && HitWithMargin(keptR, ray, StickyMargin)) {
                     var kr = keptR.rect;
                     float keptArea = kr.width * kr.height * cur.transform.lossyScale.x * cur.transform.lossyScale.y;
                     // For example, if the kept widget's area is 100, a nearer widget of area 40
@@ -515,7 +515,7 @@ namespace VRMod
                 TextFor(best, out title, out body);
                 PlaneDepth(best.transform as RectTransform, ray);
             }
-            LobbyADiagnostic(es, best);
+            HandleAPress(es, best);
             // Returns whether candidates exist, not whether one was hit. This controls whether the
             // dot and text are shown.
             return anyHit;
@@ -576,7 +576,7 @@ namespace VRMod
         /// A on. A two-choice carousel or a rule choice the game's own click did not change is toggled or
         /// voted two frames later.
         /// </summary>
-        private static void LobbyADiagnostic(MPEventSystem es, Selectable underGaze) {
+        private static void HandleAPress(MPEventSystem es, Selectable underGaze) {
             if (lobbyDiagUntil < 0f) lobbyDiagUntil = Time.unscaledTime + 600f;
             bool a = ClickHeld();
             // A rule button the game won't select is voted only if it is no farther than the gaze
@@ -591,16 +591,16 @@ namespace VRMod
                 finally { ruleUnderGaze.canVote = wasCanVote; }
                 StaticLogger.LogInfo($"[VR gaze] A voted '{ruleUnderGaze.choiceDef.globalName}' (rule button the game won't let gaze select).");
             } else if (a && !prevA) {
-                var answered = es ? es.currentSelectedGameObject : null;
-                MPButton held2 = answered && answered == gazeSelected
-                    ? answered.GetComponent<MPButton>() : null;
+                var selected = es ? es.currentSelectedGameObject : null;
+                MPButton selectedButton = selected && selected == gazeSelected
+                    ? selected.GetComponent<MPButton>() : null;
                 RuleChoiceController heldRule = null;
-                if (answered && answered == gazeSelected) {
+                if (selected && selected == gazeSelected) {
                     // Summary icons in VoteResultGridContainer are left to the summary branch
                     // below and never become pendingRule.
-                    if (!answered.transform.parent
-                        || answered.transform.parent.name != "VoteResultGridContainer") {
-                        var cand = answered.transform;
+                    if (!selected.transform.parent
+                        || selected.transform.parent.name != "VoteResultGridContainer") {
+                        var cand = selected.transform;
                         // Looks on the button, its parent and its grandparent.
                         for (int i = 0; i < 3 && cand && !heldRule; i++, cand = cand.parent)
                             heldRule = cand.GetComponent<RuleChoiceController>();
@@ -609,8 +609,8 @@ namespace VRMod
                         }
                     }
                 }
-                if (answered && answered == gazeSelected) {
-                    var toggle = Carousel(answered);
+                if (selected && selected == gazeSelected) {
+                    var toggle = Carousel(selected);
                     // Only two-choice carousels are remembered, with their index at press time, to
                     // check two frames later whether the game's click changed them.
                     if (toggle != null && toggle.choices != null && toggle.choices.Length == 2) {
@@ -619,9 +619,9 @@ namespace VRMod
                         pendingCarFrame = Time.frameCount;
                     }
                 }
-                var summaryRule = held2 ? answered.GetComponent<RuleChoiceController>() : null;
-                if (summaryRule && answered.transform.parent
-                    && answered.transform.parent.name == "VoteResultGridContainer"
+                var summaryRule = selectedButton ? selected.GetComponent<RuleChoiceController>() : null;
+                if (summaryRule && selected.transform.parent
+                    && selected.transform.parent.name == "VoteResultGridContainer"
                     && summaryRule.choiceDef != null) {
                     bool wasCanVote = summaryRule.canVote;
                     bool wasCycle = summaryRule.cycleThroughOptions;
@@ -635,17 +635,17 @@ namespace VRMod
                         summaryRule.cycleThroughOptions = wasCycle;
                     }
                     StaticLogger.LogInfo($"[VR gaze] A changed rule '{summaryRule.choiceDef.ruleDef.globalName}' from its summary icon (was {summaryRule.choiceDef.tooltipNameToken}).");
-                } else if (held2 && held2.disableGamepadClick && held2.IsInteractable() && !MPButton.isIgnore) {
-                    var car = Carousel(held2.gameObject);
+                } else if (selectedButton && selectedButton.disableGamepadClick && selectedButton.IsInteractable() && !MPButton.isIgnore) {
+                    var car = Carousel(selectedButton.gameObject);
                     if (car != null && car.choices != null && car.choices.Length > 2) {
                         int n = car.choices.Length;
                         // Steps forward and wraps to the first choice. For example, with n = 4 and
                         // index 3 the move is -3, back to 0; from index 1 it moves +1.
                         car.MoveCarousel(car.selectionIndex >= n - 1 ? -(n - 1) : 1);
-                        StaticLogger.LogInfo($"[VR gaze] A stepped '{held2.name}' to choice {car.selectionIndex + 1}/{n}.");
+                        StaticLogger.LogInfo($"[VR gaze] A stepped '{selectedButton.name}' to choice {car.selectionIndex + 1}/{n}.");
                     } else {
-                        StaticLogger.LogInfo($"[VR gaze] A clicked '{held2.name}' (game ignores A on it; gaze-selected).");
-                        held2.InvokeClick();
+                        StaticLogger.LogInfo($"[VR gaze] A clicked '{selectedButton.name}' (game ignores A on it; gaze-selected).");
+                        selectedButton.InvokeClick();
                     }
                 }
             }
@@ -804,7 +804,7 @@ namespace VRMod
         private static bool RightAJustPressed() {
             bool now = ClickHeld();
             // Keeps its own previous state in prevAForRay, so it does not consume the edge
-            // LobbyADiagnostic reads through prevA.
+            // HandleAPress reads through prevA.
             bool pressed = now && !prevAForRay;
             prevAForRay = now;
             return pressed;
@@ -846,7 +846,7 @@ namespace VRMod
             float dir = 0f;
             // The top zone starts at 0.85 (1 − EdgeZone). For example, v = 0.925 gives dir 0.5,
             // and at the bottom v = 0.05 gives about −0.67.
-            if (v > 0.85f && v <= 1f) dir = (v - 0.85f) / EdgeZone;
+            if (v > 1f - EdgeZone && v <= 1f) dir = (v - (1f - EdgeZone)) / EdgeZone;
             else if (v < EdgeZone && v >= 0f) dir = -(EdgeZone - v) / EdgeZone;
             if (dir == 0f) return;
             // The scrollable range is the content height minus the viewport height. For example,
