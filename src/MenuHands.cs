@@ -22,12 +22,12 @@ namespace VRMod
 
         // Menu laser pose (degrees / metres, controller-local, right hand; the left one is
         // mirrored) - live while playing.
-        private static BepInEx.Configuration.ConfigEntry<float> lpx;
-        private static BepInEx.Configuration.ConfigEntry<float> lpy;
-        private static BepInEx.Configuration.ConfigEntry<float> lpz;
-        private static BepInEx.Configuration.ConfigEntry<float> lrx;
-        private static BepInEx.Configuration.ConfigEntry<float> lry;
-        private static BepInEx.Configuration.ConfigEntry<float> lrz;
+        private static BepInEx.Configuration.ConfigEntry<float> laserPosX;
+        private static BepInEx.Configuration.ConfigEntry<float> laserPosY;
+        private static BepInEx.Configuration.ConfigEntry<float> laserPosZ;
+        private static BepInEx.Configuration.ConfigEntry<float> laserRotX;
+        private static BepInEx.Configuration.ConfigEntry<float> laserRotY;
+        private static BepInEx.Configuration.ConfigEntry<float> laserRotZ;
 
         private static Transform Source()
         {
@@ -165,20 +165,20 @@ namespace VRMod
 
         private static void BindLaser()
         {
-            // Binds once. lpx doubles as the "already bound" flag.
-            if (lpx != null)
+            // Binds once. laserPosX doubles as the "already bound" flag.
+            if (laserPosX != null)
                 return;
-            lpx = ModConfig.BindRuntimeHand(ConfigName, "LaserPosX", 0f,
+            laserPosX = ModConfig.BindRuntimeHand(ConfigName, "LaserPosX", 0f,
                 "Menu laser start point, metres along X (right). Frame = the controller (X right, Y up, Z forward); the left hand mirrors it. Live while playing.");
-            lpy = ModConfig.BindRuntimeHand(ConfigName, "LaserPosY", 0f,
+            laserPosY = ModConfig.BindRuntimeHand(ConfigName, "LaserPosY", 0f,
                 "Menu laser start point, metres along Y (up). Frame = the controller (X right, Y up, Z forward); the left hand mirrors it. Live while playing.");
-            lpz = ModConfig.BindRuntimeHand(ConfigName, "LaserPosZ", 0f,
+            laserPosZ = ModConfig.BindRuntimeHand(ConfigName, "LaserPosZ", 0f,
                 "Menu laser start point, metres along Z (forward). Frame = the controller (X right, Y up, Z forward); the left hand mirrors it. Live while playing.");
-            lrx = ModConfig.BindRuntimeHand(ConfigName, "LaserRotX", 0f,
+            laserRotX = ModConfig.BindRuntimeHand(ConfigName, "LaserRotX", 0f,
                 "Menu laser rotation (degrees) around X: negative = aim higher. Frame = the controller (X right, Y up, Z forward); the left hand mirrors it. Live while playing.");
-            lry = ModConfig.BindRuntimeHand(ConfigName, "LaserRotY", 0f,
+            laserRotY = ModConfig.BindRuntimeHand(ConfigName, "LaserRotY", 0f,
                 "Menu laser rotation (degrees) around Y: positive = aim further right. Frame = the controller (X right, Y up, Z forward); the left hand mirrors it. Live while playing.");
-            lrz = ModConfig.BindRuntimeHand(ConfigName, "LaserRotZ", 0f,
+            laserRotZ = ModConfig.BindRuntimeHand(ConfigName, "LaserRotZ", 0f,
                 "Menu laser rotation (degrees) around Z (roll; only matters with an X/Y offset). Frame = the controller (X right, Y up, Z forward); the left hand mirrors it. Live while playing.");
             ModConfig.FlushIfDirty();
         }
@@ -188,14 +188,14 @@ namespace VRMod
             BindLaser();
             // Only X is mirrored. Example: LaserPosX 0.02 gives 0.02 for the right hand and -0.02
             // for the left.
-            return new Vector3(left ? -lpx.Value : lpx.Value, lpy.Value, lpz.Value);
+            return new Vector3(left ? -laserPosX.Value : laserPosX.Value, laserPosY.Value, laserPosZ.Value);
         }
 
         // Laser rotation from the config; mirrored for the left hand.
         internal static Quaternion LaserRot(bool left)
         {
             BindLaser();
-            Quaternion q = Quaternion.Euler(lrx.Value, lry.Value, lrz.Value);
+            Quaternion q = Quaternion.Euler(laserRotX.Value, laserRotY.Value, laserRotZ.Value);
             // Negating y and z mirrors the rotation across the controller's X axis, matching the
             // negated X in LaserPos. Example: LaserRotY 10 aims the right laser 10° right and the
             // left laser 10° left, while LaserRotX is unchanged.
