@@ -113,7 +113,7 @@ namespace VRMod
             }
 
             UnityEngine.Transform model = body.modelLocator.modelTransform;
-            RoR2.AcolyteBodySwapController swap = ((Component)body).GetComponent<RoR2.AcolyteBodySwapController>();
+            RoR2.AcolyteBodySwapController swap = body.GetComponent<RoR2.AcolyteBodySwapController>();
             bool reaperForm = swap && swap.isReaperForm;
 
             if (body != lastBody)
@@ -150,7 +150,7 @@ namespace VRMod
 
             // A null model leaves the baseline alone, so a model that appears later counts as a
             // change.
-            if (!(bool)model || model == lastModel)
+            if (!model || model == lastModel)
                 return;                                    // same model: nothing to do
 
             StaticLogger.LogInfo("[VR mapping] '" + body.name + "' swapped model '" + (lastModel ? lastModel.name : "none") + "' -> '" + model.name + "' - rebuilding hands for this form.");
@@ -162,7 +162,7 @@ namespace VRMod
         private static bool InTransformState(RoR2.CharacterBody body)
         {
             // Only the first "Body" machine with a state decides the result.
-            foreach (EntityStateMachine machine in ((Component)body).GetComponents<EntityStateMachine>())
+            foreach (EntityStateMachine machine in body.GetComponents<EntityStateMachine>())
             {
                 if (!machine || machine.customName != "Body" || machine.state == null)
                     continue;
@@ -247,7 +247,7 @@ namespace VRMod
             if (!master || !NetworkServer.active)
                 return;
 
-            RoR2.AcolyteBodySwapController swap = ((Component)body).GetComponent<RoR2.AcolyteBodySwapController>();
+            RoR2.AcolyteBodySwapController swap = body.GetComponent<RoR2.AcolyteBodySwapController>();
             if (swap)
             {
                 // Acolyte (host/solo only): exactly the game's own transformation.
@@ -266,7 +266,7 @@ namespace VRMod
 
             // Instantiated names carry "(Clone)". For example, "SomeBody(Clone)" becomes
             // "SomeBody", which can be passed back to TransformBody.
-            string currentName = ((UnityEngine.Object)body).name.Replace("(Clone)", "").Trim();
+            string currentName = body.name.Replace("(Clone)", "").Trim();
             if (currentName != PolymorphBody)
             {
                 polymorphReturnBody = currentName;
@@ -300,10 +300,10 @@ namespace VRMod
             {
                 // Only directors that were enabled are recorded. Ones the game had already
                 // disabled stay disabled after release.
-                if ((bool)director && ((Behaviour)director).enabled)
+                if (director && director.enabled)
                 {
-                    ((Behaviour)director).enabled = false;
-                    disabledByFreeze.Add((Behaviour)director);
+                    director.enabled = false;
+                    disabledByFreeze.Add(director);
                 }
             }
 
@@ -315,18 +315,18 @@ namespace VRMod
                 if (!master || master.playerCharacterMasterController)
                     continue; // never freeze players
 
-                foreach (BaseAI ai in ((Component)master).GetComponents<BaseAI>())
+                foreach (BaseAI ai in master.GetComponents<BaseAI>())
                 {
-                    if ((bool)ai && ((Behaviour)ai).enabled)
+                    if (ai && ai.enabled)
                     {
-                        ((Behaviour)ai).enabled = false;
-                        disabledByFreeze.Add((Behaviour)ai);
+                        ai.enabled = false;
+                        disabledByFreeze.Add(ai);
                     }
                 }
 
                 // Belt-and-braces: clear any latched controller input.
                 CharacterBody body = master.GetBody();
-                if ((bool)body && (bool)body.inputBank)
+                if (body && body.inputBank)
                 {
                     body.inputBank.moveVector = Vector3.zero;
                     body.inputBank.skill1.PushState(false);
@@ -363,11 +363,11 @@ namespace VRMod
             // so a later freeze starts fresh.
             foreach (Behaviour component in disabledByFreeze)
             {
-                if ((bool)component)
+                if (component)
                     component.enabled = true;
             }
             disabledByFreeze.Clear();
-            if ((bool)godTarget)
+            if (godTarget)
                 godTarget.godMode = godWasOn;
             godTarget = null;
         }
