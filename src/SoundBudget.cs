@@ -43,12 +43,12 @@ namespace VRMod
             // On this path only events whose names start with "Play" are throttled. Null, empty
             // and other events always pass. A skipped sound returns id 0.
             On.RoR2.Util.PlaySound_string_GameObject += (orig, soundString, gameObject) =>
-                !ModConfig.ReduceSoundsUnderLoad.Value || string.IsNullOrEmpty(soundString) || !soundString.StartsWith("Play", StringComparison.OrdinalIgnoreCase) || Allow(byName, soundString) ? orig(soundString, gameObject) : (uint)0;
+                !ModConfig.ReduceSoundsUnderLoad.Value || string.IsNullOrEmpty(soundString) || !soundString.StartsWith("Play", StringComparison.OrdinalIgnoreCase) || Allow(byName, soundString) ? orig(soundString, gameObject) : 0u;
             On.RoR2.Audio.PointSoundManager.EmitSoundLocal_string_Vector3 += (orig, soundString, position) =>
-                !ModConfig.ReduceSoundsUnderLoad.Value || string.IsNullOrEmpty(soundString) || Allow(byName, soundString) ? orig(soundString, position) : (uint)0;
+                !ModConfig.ReduceSoundsUnderLoad.Value || string.IsNullOrEmpty(soundString) || Allow(byName, soundString) ? orig(soundString, position) : 0u;
             // Event id 0 is never throttled.
             On.RoR2.Audio.PointSoundManager.EmitSoundLocal_AkEventIdArg_Vector3 += (orig, akEventId, position) =>
-                !ModConfig.ReduceSoundsUnderLoad.Value || akEventId.id == 0 || Allow(byId, akEventId.id) ? orig(akEventId, position) : (uint)0;
+                !ModConfig.ReduceSoundsUnderLoad.Value || akEventId.id == 0 || Allow(byId, akEventId.id) ? orig(akEventId, position) : 0u;
         }
 
         private static bool Allow<T>(Dictionary<T, Queue<float>> table, T key)
@@ -79,8 +79,8 @@ namespace VRMod
         private static bool AllowHitSound<T>(Dictionary<T, Queue<float>> table, T key, string name, float now)
         {
             Queue<float> starts;
-            // Capacity 100 / 5 + 1 = 21, one more than HitSoundMaxPerSecond.
-            if (!table.TryGetValue(key, out starts)) { starts = new Queue<float>(ActivationRate / 5 + 1); table[key] = starts; }
+            // Capacity one more than HitSoundMaxPerSecond.
+            if (!table.TryGetValue(key, out starts)) { starts = new Queue<float>(HitSoundMaxPerSecond + 1); table[key] = starts; }
             while (starts.Count > 0 && now - starts.Peek() >= 1f) starts.Dequeue();
             bool allowed = starts.Count < HitSoundMaxPerSecond;
             if (allowed) { starts.Enqueue(now); played++; }
