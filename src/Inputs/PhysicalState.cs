@@ -14,7 +14,7 @@ namespace VRMod.Inputs
     {
         private const float FlickOn = 0.7f;
         private const float FlickOff = 0.35f;
-        private const int Count = 29;
+        internal const int Count = 29;
 
         private static readonly bool[] down = new bool[Count];
         private static readonly bool[] before = new bool[Count];

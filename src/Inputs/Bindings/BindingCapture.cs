@@ -83,7 +83,7 @@ namespace VRMod.Inputs.Bindings
                 case Phase.WaitPress:
                     // Scans input values 1 to 28; when several are pressed in one frame, the
                     // lowest value wins.
-                    for (int i = 1; i < 29; i++)
+                    for (int i = 1; i < PhysicalState.Count; i++)
                     {
                         var input = (PhysicalInput)i;
                         if (!PhysicalState.JustPressed(input)) continue;
@@ -91,7 +91,7 @@ namespace VRMod.Inputs.Bindings
                         pressedAt = now;
                         modifier = PhysicalInput.None;
                         // A button that was already held (and is not a stick direction) is the modifier.
-                        for (int j = 1; j < 29; j++)
+                        for (int j = 1; j < PhysicalState.Count; j++)
                         {
                             var m = (PhysicalInput)j;
                             // A button pressed this same frame is simultaneous, not held first, so
@@ -110,7 +110,7 @@ namespace VRMod.Inputs.Bindings
 
                 case Phase.WaitButtonRelease:
                     // Another input pressed while the first is held: WaitPress makes the held one its modifier.
-                    for (int i = 1; i < 29 && modifier == PhysicalInput.None; i++)
+                    for (int i = 1; i < PhysicalState.Count && modifier == PhysicalInput.None; i++)
                         if (PhysicalState.JustPressed((PhysicalInput)i)) goto case Phase.WaitPress;
                     // Held past the decision time with no release: a hold binding.
                     if (now - pressedAt >= HoldDecision) { Commit(ChordMode.Hold); break; }
