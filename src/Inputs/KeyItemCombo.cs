@@ -73,7 +73,7 @@ internal static class KeyItemCombo
 
     internal static bool OwnsInteract => interactBlocked;
 
-    internal static bool OwnsLookX => armed & gripPrev;
+    internal static bool OwnsLookX => armed && gripPrev;
 
     internal static bool Owns(BaseInput input)
     {
@@ -94,8 +94,8 @@ internal static class KeyItemCombo
     internal static KeyItemSlot LocalSlot()
     {
         CharacterBody cachedBody = LocalUserManager.GetFirstLocalUser()?.cachedBody;
-        KeyItemSlot keyItemSlot = (bool)(Object)cachedBody ? cachedBody.keyItemSlot : null;
-        if ((bool)(Object)keyItemSlot && keyItemSlot.keyItem != EquipmentIndex.None)
+        KeyItemSlot keyItemSlot = cachedBody ? cachedBody.keyItemSlot : null;
+        if (keyItemSlot && keyItemSlot.keyItem != EquipmentIndex.None)
         {
             return keyItemSlot;
         }
@@ -104,92 +104,92 @@ internal static class KeyItemCombo
 
     internal static void Poll()
     {
-        float unscaledTime = Time.unscaledTime;
-        InputDevice deviceAtXRNode = InputDevices.GetDeviceAtXRNode(XRNode.LeftHand);
-        InputDevice deviceAtXRNode2 = InputDevices.GetDeviceAtXRNode(XRNode.RightHand);
-        bool flag = deviceAtXRNode.isValid && deviceAtXRNode.IsPressed(InputHelpers.Button.GripButton, out bool gripPressed) && gripPressed;
-        bool flag2 = (ViveControllers.IsTrackpadWand ? (deviceAtXRNode2.isValid && ViveControllers.PadClickDown(deviceAtXRNode2)) : (deviceAtXRNode2.isValid && deviceAtXRNode2.IsPressed(InputHelpers.Button.PrimaryButton, out bool primaryPressed) && primaryPressed));
-        if (!deviceAtXRNode2.isValid || !deviceAtXRNode2.TryGetFeatureValue(CommonUsages.primary2DAxis, out rightStick))
+        float now = Time.unscaledTime;
+        InputDevice left = InputDevices.GetDeviceAtXRNode(XRNode.LeftHand);
+        InputDevice right = InputDevices.GetDeviceAtXRNode(XRNode.RightHand);
+        bool gripHeld = left.isValid && left.IsPressed(InputHelpers.Button.GripButton, out bool gripPressed) && gripPressed;
+        bool aHeld = ViveControllers.IsTrackpadWand ? (right.isValid && ViveControllers.PadClickDown(right)) : (right.isValid && right.IsPressed(InputHelpers.Button.PrimaryButton, out bool primaryPressed) && primaryPressed);
+        if (!right.isValid || !right.TryGetFeatureValue(CommonUsages.primary2DAxis, out rightStick))
         {
             rightStick = Vector2.zero;
         }
         KeyItemSlot localSlot = null;
-        if (flag && !gripPrev)
+        if (gripHeld && !gripPrev)
         {
             localSlot = LocalSlot();
             // Arming happens only on the grip's down edge, so picking up a key item mid-hold does
             // not arm until the next press.
             armed = localSlot != null;
             comboUsed = false;
-            gripDownTime = unscaledTime;
+            gripDownTime = now;
             // Seeding the previous face-button state with the current one means a button already
             // down at grip-down is not read as a use.
-            aPrev = flag2;
+            aPrev = aHeld;
             // A stick already pushed past the release threshold at grip-down counts as latched, so
             // a tilt held from before the grip must return under 0.35 before it can fire a flick.
-            flickLatched = Mathf.Abs(rightStick.x) > 0.35f;
+            flickLatched = Mathf.Abs(rightStick.x) > FlickOff;
         }
-        if (armed && flag)
+        if (armed && gripHeld)
         {
             if (localSlot == null)
             {
                 localSlot = LocalSlot();
             }
-            if (flag2 && !aPrev)
+            if (aHeld && !aPrev)
             {
-                usePulseUntil = unscaledTime + 0.12f;
+                usePulseUntil = now + Pulse;
                 comboUsed = true;
                 KeyItemIndicator.Flash(localSlot, "Used");
             }
             // Hysteresis: a flick fires above 0.7 and re-arms only below 0.35, so one push gives
             // exactly one element step even if the stick hovers near the trigger value.
-            if (!flickLatched && Mathf.Abs(rightStick.x) > 0.7f)
+            if (!flickLatched && Mathf.Abs(rightStick.x) > FlickOn)
             {
                 if (rightStick.x > 0f)
                 {
-                    nextPulseUntil = unscaledTime + 0.12f;
+                    nextPulseUntil = now + Pulse;
                 }
                 else
                 {
-                    prevPulseUntil = unscaledTime + 0.12f;
+                    prevPulseUntil = now + Pulse;
                 }
                 comboUsed = true;
                 flickLatched = true;
                 KeyItemIndicator.Flash(localSlot, (rightStick.x > 0f) ? "Element  ►" : "◄  Element");
             }
-            else if (flickLatched && Mathf.Abs(rightStick.x) < 0.35f)
+            else if (flickLatched && Mathf.Abs(rightStick.x) < FlickOff)
             {
                 flickLatched = false;
             }
         }
         // Releasing the grip without any use or flick sends a 0.12 s grip pulse, so a plain
         // press-and-release still reaches the game as the grip skill.
-        if (!flag && gripPrev && armed)
+        if (!gripHeld && gripPrev && armed)
         {
             if (!comboUsed)
             {
-                skillPulseUntil = unscaledTime + 0.12f;
+                skillPulseUntil = now + Pulse;
             }
             armed = false;
         }
         // Interact stays blocked after the grip is released until the face button is let go, so a
         // press begun as a combo never leaks through as an interact.
-        interactBlocked = (armed && flag) || (interactBlocked && flag2);
+        interactBlocked = (armed && gripHeld) || (interactBlocked && aHeld);
         // The indicator appears only after 0.15 s of armed hold, so a quick tap for the skill does
         // not flash it.
-        bool flag3 = armed && flag && unscaledTime - gripDownTime > 0.15f;
-        KeyItemSlot keyItemSlot = (armed ? (localSlot ?? LocalSlot()) : null);
-        KeyItemIndicator.Show(flag3, keyItemSlot);
-        gripPrev = flag;
-        aPrev = flag2;
+        bool showIndicator = armed && gripHeld && now - gripDownTime > IndicatorDelay;
+        KeyItemSlot keyItemSlot = armed ? (localSlot ?? LocalSlot()) : null;
+        KeyItemIndicator.Show(showIndicator, keyItemSlot);
+        gripPrev = gripHeld;
+        aPrev = aHeld;
     }
 
     internal static void Apply(CustomController vr)
     {
-        float unscaledTime = Time.unscaledTime;
+        float now = Time.unscaledTime;
         if (OwnsGrip)
         {
-            vr.SetButtonValueById(GripElement, unscaledTime < skillPulseUntil);
+            vr.SetButtonValueById(GripElement, now < skillPulseUntil);
         }
         if (OwnsInteract)
         {
@@ -202,9 +202,9 @@ internal static class KeyItemCombo
         }
         // Pulse buttons are written every frame, so each stays true for 0.12 s after its trigger
         // and then drops to false.
-        vr.SetButtonValueById(UseElement, unscaledTime < usePulseUntil);
-        vr.SetButtonValueById(NextElement, unscaledTime < nextPulseUntil);
-        vr.SetButtonValueById(PrevElement, unscaledTime < prevPulseUntil);
+        vr.SetButtonValueById(UseElement, now < usePulseUntil);
+        vr.SetButtonValueById(NextElement, now < nextPulseUntil);
+        vr.SetButtonValueById(PrevElement, now < prevPulseUntil);
     }
 
     /// <summary>
@@ -213,14 +213,14 @@ internal static class KeyItemCombo
     /// </summary>
     internal static void Reset()
     {
-        bool flag2 = (interactBlocked = false);
-        flickLatched = flag2;
-        comboUsed = flag2;
-        armed = flag2;
-        float num2 = (prevPulseUntil = 0f);
-        nextPulseUntil = num2;
-        usePulseUntil = num2;
-        skillPulseUntil = num2;
-        KeyItemIndicator.Show(show: false, null);
+        interactBlocked = false;
+        flickLatched = false;
+        comboUsed = false;
+        armed = false;
+        prevPulseUntil = 0f;
+        nextPulseUntil = 0f;
+        usePulseUntil = 0f;
+        skillPulseUntil = 0f;
+        KeyItemIndicator.Show(holding: false, null);
     }
 }
