@@ -15,7 +15,7 @@ namespace VRMod.Inputs.Bindings
         /// <summary>Seconds an action reads on after a tap or a modifier's release.</summary>
         private const float PulseLength = 0.05f;
 
-        private const int Inputs = 29;
+        private const int Inputs = PhysicalState.Count;
         private static readonly int Actions = System.Enum.GetValues(typeof(BindAction)).Length;
         private static readonly bool[] active = new bool[Actions], wasActive = new bool[Actions], combo = new bool[Actions];
         private static readonly float[] pulseUntil = new float[Actions];
